@@ -1,0 +1,169 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using PluginInstance.Properties;
+using PluginInstance.PelveTo.Dto.TransportApi;
+using Resto.Front.Api;
+using Newtonsoft.Json;
+
+namespace PluginInstance.PelveTo
+{
+    /// <summary>
+    /// Клиент для работы с информацией о гостях в iiko Transport
+    /// </summary>
+    public class TransportApiClient : IDisposable
+    {
+        /// <summary>
+        /// The single instance is built when the type is first touched. The constructor fetches a
+        /// token synchronously, so that first access blocks on the network. If it throws, the
+        /// failure surfaces as a TypeInitializationException and the type stays unusable for the
+        /// process.
+        /// </summary>
+        private static readonly TransportApiClient _instance = new TransportApiClient();
+        private const string Sourse = "[PelveTo.TransportApiClient]:";
+        private readonly HttpClient _httpClient;
+        private string _token;
+
+        private TransportApiClient()
+        {
+            try
+            {
+                var httpHandler = new HttpClientHandler();
+                _httpClient = new HttpClient(httpHandler)
+                {
+                    Timeout = TimeSpan.FromMinutes(1),
+                    BaseAddress = new Uri("https://api-ru.iiko.services/api/1/"),
+                };
+                // The token has to be fetched before the header is set, because the header reads
+                // _token.
+                GetToken().GetAwaiter().GetResult();
+                _httpClient.DefaultRequestHeaders.Authorization =
+                    new AuthenticationHeaderValue("Bearer", _token);
+            }
+            catch (Exception e)
+            {
+                PluginContext.Log.Error($"{e}");
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Экземпляр клиента
+        /// </summary>
+        public static TransportApiClient GetInstance
+        {
+            get { return _instance; }
+        }
+
+        /// <summary>
+        /// Сериализует переданый объект в json и упаковывает его в контент для отправки в теле запроса
+        /// </summary>
+        /// <param name="requestBody">Тело запроса</param>
+        private static StringContent RequestToJsonStringContent<T>(T requestBody)
+        {
+            // Every request body is sent as UTF-8 JSON, both for the token request and for the
+            // guest lookup.
+            return new StringContent(JsonConvert.SerializeObject(requestBody),
+                Encoding.UTF8, "application/json");
+        }
+
+        /// <summary>
+        /// Получает токен для авторизации.
+        /// </summary>
+        private async Task GetToken()
+        {
+            try
+            {
+                // The API key is read from the current plugin settings on every call, so a changed
+                // key is picked up on the next token renewal.
+                var auth = new AuthorizationDto(PluginInstance.CurrentPluginSettings.TransportSettings.ApiKey);
+                var tokenResponse =
+                    await _httpClient.PostAsync("access_token", RequestToJsonStringContent(auth));
+                var token =
+                    JsonConvert.DeserializeObject<AuthorizationDto>(
+                        await tokenResponse.Content.ReadAsStringAsync());
+                
+                // A 401 that carries no error description leads to another token request. A 401
+                // that does carry one falls through to the exception below.
+                if (tokenResponse.StatusCode == HttpStatusCode.Unauthorized &&
+                    string.IsNullOrEmpty(token.ErrorDescription))
+                    await GetToken();
+
+                if (!string.IsNullOrEmpty(token.ErrorDescription))
+                    throw new ApplicationException(
+                        $"{token.ErrorDescription}{Resource.TransportApiClintIncorrectTokenError}");
+
+                if (token != null)
+                {
+                    PluginContext.Log.Info($"{Sourse}Get token from iiko transport success");
+                    // This only stores the token. Callers must copy it into the Authorization
+                    // header themselves.
+                    _token = token.Token;
+                }
+            }
+            catch (Exception e)
+            {
+                PluginContext.Log.Error($"{Sourse}Got exception in GetToken", e);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Получает информацию о гостях
+        /// </summary>
+        public async Task<TransportCustomerInfoResponse> GetGuestInfo(string guestSearchData,
+            CustomerSearchType requestSearchType)
+        {
+            try
+            {
+                var requestBodyContent =
+                    new CustomerInfoRequest(requestSearchType, guestSearchData);
+                var httpResponseMessage = await _httpClient.PostAsync("loyalty/iiko/customer/info",
+                    RequestToJsonStringContent(requestBodyContent));
+                // The body is deserialized before the status is checked. If an error body cannot
+                // be parsed, the exception is caught below and the method returns null.
+                var customerInfo =
+                    JsonConvert.DeserializeObject<TransportCustomerInfoResponse>(
+                        await httpResponseMessage.Content.ReadAsStringAsync());
+                if (httpResponseMessage.IsSuccessStatusCode)
+                {
+                    PluginContext.Log.Info(
+                        $"{Sourse}Get info about guest {guestSearchData}:\n" +
+                        $"{JsonConvert.SerializeObject(customerInfo)}"
+                    );
+                    return customerInfo;
+                }
+
+                // On a 401 the token is renewed and the shared default header is replaced, which
+                // affects every later request. The same lookup is then retried, and it will renew
+                // again if it still gets a 401.
+                if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    await GetToken();
+                    _httpClient.DefaultRequestHeaders.Authorization =
+                        new AuthenticationHeaderValue("Bearer", _token);
+                    return await GetGuestInfo(guestSearchData, requestSearchType);
+                }
+            }
+            catch (Exception e)
+            {
+                // Exceptions are logged and not rethrown. The caller gets null, the same as for
+                // any other non-success status.
+                PluginContext.Log.Error($"{Sourse}Got exception in GetGuestInfo", e);
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// This disposes the client of the only instance, and that instance is never recreated.
+        /// </summary>
+        public void Dispose()
+        {
+            _httpClient?.Dispose();
+        }
+    }
+}
