@@ -120,7 +120,7 @@ namespace PluginInstance
 
                 order = PluginContext.Operations.GetOrderById(order.Id);
                 operationService.AddOrderExternalDataWithRetries("AddedBonuses",
-                    bonusesToWriteOff.ToString(), authenticationCredentials: LoyaltyProvider.Credentials, order: order);
+                    bonusesToWriteOff.ToString(), sendToRMS: false, credentials: LoyaltyProvider.Credentials, order: order);
 
                 PluginContext.Log.Info($"{LoyaltyProvider.Sourse}Payment item for the amount {bonusesToWriteOff} was added to order {order.Number}");
 
@@ -131,7 +131,7 @@ namespace PluginInstance
                     return;
                 }
 
-                var itemConverter = new ItemConverter(order, paymentItemsExistsOnOrder: true);
+                var itemConverter = new ItemConverter(order, true);
 
                 LoyaltyHelper.FillDiscountsForItems(order, itemConverter.ResultList);
 
@@ -156,7 +156,7 @@ namespace PluginInstance
                     // The whole transaction response is stored on the order so the next call can
                     // read its TransactionId.
                     operationService.AddOrderExternalDataWithRetries("AddedTransactionId",
-                        JsonConvert.SerializeObject(transactionResult), authenticationCredentials: LoyaltyProvider.Credentials, order: order);
+                        JsonConvert.SerializeObject(transactionResult), sendToRMS: false, credentials: LoyaltyProvider.Credentials, order: order);
                 }
             }
             catch (Resto.Front.Api.Exceptions.EntityModifiedException ex)

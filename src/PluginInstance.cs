@@ -19,6 +19,7 @@ using PluginInstance.PelveTo.SplittedOrderLogic;
 using PluginInstance.PelveTo.WaiterApi;
 using PluginInstance.RpcMethods;
 using PluginInstance.RpcMethods.UpdateReserveLogic;
+using UpdateReserveDTO = PluginInstance.RpcMethods.UpdateReserveLogic.UpdateReserveDTO;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;

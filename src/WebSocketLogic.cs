@@ -13,6 +13,7 @@ using System.Threading;
 using AustinHarris.JsonRpc;
 using Resto.Front.Api;
 using WebSocketSharp;
+using static PluginInstance.PluginInstance;
 
 namespace PluginInstance
 {

@@ -8,7 +8,6 @@
  * ApiResponseException on a non-success status.
  */
 using System.Net.Http;
-using PluginInstance.ConfigService;
 using System;
 using Resto.Front.Api;
 using PluginInstance.Properties;
@@ -35,8 +34,8 @@ namespace PluginInstance.PelveTo
 
         private ApiClient()
         {
-            _defaultRequestUri = ConfigManager.GetParameter<string>("ConfigUrl").Value;
-            _defaultToken = ConfigManager.GetParameter<string>("ConfigToken").Value;
+            _defaultRequestUri = PluginInstance.ConfigService.ConfigManager.GetParameter<string>("ConfigUrl").Value;
+            _defaultToken = PluginInstance.ConfigService.ConfigManager.GetParameter<string>("ConfigToken").Value;
 
             HttpClientHandler httpHandler = new HttpClientHandler();
 
@@ -117,7 +116,7 @@ namespace PluginInstance.PelveTo
         /// catch, network, timeout and URI errors reach the caller as their own types rather than
         /// as ApiResponseException.
         /// </summary>
-        public async Task<TResponse> GetRequestAsync<TResponse>(string endpoint, string source)
+        public async Task<TResponse> GetRequestAsync<TResponse>(string endpoint, string source = null)
         {
             var url = new Uri(string.Join("/", _defaultRequestUri, endpoint));
 

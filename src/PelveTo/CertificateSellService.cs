@@ -186,7 +186,7 @@ namespace PluginInstance.PelveTo
                         return;
                 }
 
-                GetCertificateRequest getCertificateRequest = new GetCertificateRequest(inputCertificateNumber, additionalInfo: true);
+                GetCertificateRequest getCertificateRequest = new GetCertificateRequest(inputCertificateNumber, isForSale: true);
                 // Blocks on the request; a failing call surfaces as an exception handled below.
                 GetCertificateResponse response = ApiClient.Instance
                     .PostRequestAsync<GetCertificateRequest, GetCertificateResponse>(
@@ -262,13 +262,13 @@ namespace PluginInstance.PelveTo
                 : new List<SellingCertificate>();
             sellingCertificates.Add(
                 new SellingCertificate(
-                    certificateId: certificate.Id, 
+                    id: certificate.Id, 
                     orderItemId: orderProductItem.Id));
             order = PluginContext.Operations.GetOrderById(order.Id);
             operationService.AddOrderExternalDataWithRetries(
                 "SellingCertificateData",
-                externalData: JsonConvert.SerializeObject(sellingCertificates),
-                checkIfExists: false,
+                value: JsonConvert.SerializeObject(sellingCertificates),
+                sendToRMS: false,
                 order: order,
                 credentials: LoyaltyProvider.Credentials);
         }

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using PluginInstance.Handlers;
-using PluginInstance.LoyaltyProviders;
+using static PluginInstance.PluginInstance;
 using PluginInstance.Properties;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
 using System.Reactive.Disposables;
-using PluginInstance.LocalBuffers;
 
 namespace PluginInstance.PelveTo
 {

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using PluginInstance.Methods.SetOrderLogic;
+using SetOrderDTO = PluginInstance.Methods.SetOrderLogic.SetOrderDTO;
 using PluginInstance.PluginSettings;
 using PluginInstance.Properties;
 using PluginInstance.PelveTo.Dto;
@@ -185,7 +186,7 @@ namespace PluginInstance.PelveTo
             }
 
             // Blocks the calling thread until the loyalty service answers.
-            return ApiClient.Instance.PostRequestAsync<GetGuestRequest, GuestRegistrationResponse>(body: getGuestBody, method: "loyalty/guest/get", callingMethod: "GetGuestInfo").Result;
+            return ApiClient.Instance.PostRequestAsync<GetGuestRequest, GuestRegistrationResponse>(getGuestBody, "loyalty/guest/get", "GetGuestInfo").Result;
         }
 
         public static async Task<GuestRegistrationResponse> GetGuestInfoByInputResultAsync(IInputDialogResult balanceCheckDialogResult)
@@ -211,7 +212,7 @@ namespace PluginInstance.PelveTo
                     return null;
             }
 
-            return await ApiClient.Instance.PostRequestAsync<GetGuestRequest, GuestRegistrationResponse>(body: getGuestBody, method: "loyalty/guest/get", callingMethod: "GetGuestInfoByInputResultAsync");
+            return await ApiClient.Instance.PostRequestAsync<GetGuestRequest, GuestRegistrationResponse>(getGuestBody, "loyalty/guest/get", "GetGuestInfoByInputResultAsync");
         }
 
         public static MakeDiscountsResponse GetDiscountsAndGiftsInfo(IOrder order, int guestId, List<string> promocodes = null)
@@ -542,8 +543,8 @@ namespace PluginInstance.PelveTo
                 if ((isOrderNotContainsDordevioGuest && isTransactionNotCreatedEarly && canSendUnauthorizedOrders) || (!isOrderNotContainsDordevioGuest && isTransactionNotCreatedEarly))
                 {
                     var response = await ApiClient.Instance.PostRequestAsync<MakeOrUpdateTransactionRequest, Transaction>(
-                        body: CreateTransactionRequest(order, LoyaltyHelper.GetGuestIdFromOrder(order), null, existedBonus),
-                        method: "loyalty/transaction/makeorupdate", callingMethod: nameof(CreateTransactionIfOrderClosedFromIikoWaiterAsync));
+                        CreateTransactionRequest(order, LoyaltyHelper.GetGuestIdFromOrder(order), null, existedBonus),
+                        "loyalty/transaction/makeorupdate", nameof(CreateTransactionIfOrderClosedFromIikoWaiterAsync));
 
                     return response?.TransactionId;
                 }
@@ -582,8 +583,8 @@ namespace PluginInstance.PelveTo
                     // withdrawn bonuses.
                     var transactoinRequestBody = CreateTransactionRequest(order, guestInfo.Id, addedTransactionId, oldBonusSum);
 
-                    await ApiClient.Instance.PostRequestAsync<MakeOrUpdateTransactionRequest, Transaction>(body: transactoinRequestBody,
-                        method: "loyalty/transaction/makeorupdate", callingMethod: nameof(SendUpdateTransactionIfBonusSumChangedAsync));
+                    await ApiClient.Instance.PostRequestAsync<MakeOrUpdateTransactionRequest, Transaction>(transactoinRequestBody,
+                        "loyalty/transaction/makeorupdate", nameof(SendUpdateTransactionIfBonusSumChangedAsync));
                 }
             }
         }

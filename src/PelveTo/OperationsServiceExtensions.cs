@@ -15,7 +15,7 @@ namespace PluginInstance.PelveTo
         /// </summary>
         private const int MaxRetryCount = 5;
         public static void AddOrderExternalDataWithRetries(this IOperationService operationService, string key, string value,
-            bool isPublic, IOrder order, ICredentials credentials)
+            bool sendToRMS, IOrder order, ICredentials credentials)
         {
             var retryCount = 0;
             while (retryCount < MaxRetryCount)
@@ -27,7 +27,7 @@ namespace PluginInstance.PelveTo
                     // second.
                     order = PluginContext.Operations.GetOrderById(order.Id);
                     Task.Delay(200).Wait();
-                    operationService.AddOrderExternalData(key, value, isPublic, order, credentials);
+                    operationService.AddOrderExternalData(key, value, sendToRMS, order, credentials);
                     break;
                 }
                 catch (EntityModifiedException)

@@ -97,7 +97,7 @@ namespace PluginInstance.PelveTo
 					List<int> list = new List<int>();
 					list.Add(Convert.ToInt32(certificate.Id));
 				}
-				ItemConverter itemConverter = new ItemConverter(order, calculateDiscountSum: true);
+				ItemConverter itemConverter = new ItemConverter(order, true);
 				LoyaltyHelper.FillDiscountsForItems(order, itemConverter.ResultList);
 			}
 			catch (AggregateException ex)
@@ -310,7 +310,7 @@ namespace PluginInstance.PelveTo
 			// Closing is handled only in the main cache instance, and only for change events that
 			// are not removals and leave the order Closed. OrderChanged can fire many times for
 			// one closed order, so OrderClosed also skips orders already in ClosedOrdersCache.
-			subscribers.Add(PluginContext.Notifications.OrderChanged.Where((EntityChangedEventArgs<IOrder> _) => PluginInstance.IsMainCache).Where((EntityChangedEventArgs<IOrder> e) => e.EventType != EntityEventType.Remove && e.Entity.Status == OrderStatus.Closed).Subscribe(OrderClosed));
+			subscribers.Add(PluginContext.Notifications.OrderChanged.Where((EntityChangedEventArgs<IOrder> _) => PluginInstance.IsMainCache).Where((EntityChangedEventArgs<IOrder> e) => e.EventType != EntityEventType.Removed && e.Entity.Status == OrderStatus.Closed).Subscribe(OrderClosed));
 			subscribers.Add(PluginContext.Notifications.BeforeDeleteOrder.Subscribe(OnBeforeDeleteOrder));
 			_subscribers = subscribers;
 			if (PluginInstance.CurrentPluginSettings.ShowPages.ShowOnFirstOpening.Active)
@@ -349,7 +349,7 @@ namespace PluginInstance.PelveTo
 					return;
 				}
 				GuestRegistrationResponse guestInfo = JsonConvert.DeserializeObject<GuestRegistrationResponse>(guestDataString);
-				ItemConverter itemConverter = new ItemConverter(order, calculateDiscountSum: true);
+				ItemConverter itemConverter = new ItemConverter(order, true);
 				LoyaltyHelper.FillDiscountsForItems(order, itemConverter.ResultList);
 				MakeOrUpdateTransactionRequest request = LoyaltyHelper.CreateTransactionRequest(order, guestInfo.Id);
 				Transaction transaction = ApiClient.Instance.PostRequestAsync<MakeOrUpdateTransactionRequest, Transaction>(request, "loyalty/order/bill", "BeforeOrderBillHandler").Result;
@@ -405,7 +405,7 @@ namespace PluginInstance.PelveTo
 				// An explicit "AddedBonuses" value takes priority. Otherwise the sum is read from
 				// the bonus payment already on the order.
 				decimal bonusSum = (string.IsNullOrEmpty(addedBonusesInfo) ? LoyaltyHelper.TryGetBonusesPaymentSumFromOrder(order) : Convert.ToDecimal(addedBonusesInfo));
-				ItemConverter itemConverter = new ItemConverter(order, calculateDiscountSum: true);
+				ItemConverter itemConverter = new ItemConverter(order, true);
 				LoyaltyHelper.FillDiscountsForItems(order, itemConverter.ResultList);
 				MakeOrUpdateTransactionRequest request = LoyaltyHelper.CreateTransactionRequest(order, guestIdFromOrder, transactionId, bonusSum);
 				Transaction transaction = ApiClient.Instance.PostRequestAsync<MakeOrUpdateTransactionRequest, Transaction>(request, "loyalty/transaction/makeorupdate", "OnNavigateToPaymentScreen").Result;

@@ -1,5 +1,4 @@
 using AustinHarris.JsonRpc;
-using LormeDor.Common.Cache;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
@@ -11,15 +10,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using static PluginInstance.DordevioRpc;
-using static PluginInstance.RpcMethods.GetHallsLogic.GetHallsDTO;
-using static PluginInstance.RpcMethods.GetReserveLogic.GetReserveDTO;
-using static PluginInstance.RpcMethods.GetTablesLogic.GetTablesDTO;
-using static PluginInstance.RpcMethods.GetTableStatusLogic.GetTableStatusDTO;
-using static PluginInstance.RpcMethods.GuestComeBanquetLogic.GuestComeBanquetDTO;
-using static PluginInstance.RpcMethods.GuestComeReserveLogic.GuestComeReserveDTO;
-using static PluginInstance.RpcMethods.UpdateReserveLogic.UpdateReserveDTO;
-using static PluginInstance.ReserveObjectCacheExtensions;
+using PluginInstance.RpcMethods.GetHallsLogic.GetHallsDTO;
+using PluginInstance.RpcMethods.GetReserveLogic.GetReserveDTO;
+using PluginInstance.RpcMethods.GetTablesLogic.GetTablesDTO;
+using PluginInstance.RpcMethods.GetTableStatusLogic.GetTableStatusDTO;
+using PluginInstance.RpcMethods.GuestComeBanquetLogic.GuestComeBanquetDTO;
+using PluginInstance.RpcMethods.GuestComeReserveLogic.GuestComeReserveDTO;
+using PluginInstance.RpcMethods.UpdateReserveLogic.UpdateReserveDTO;
 using Resto.Front.Api.Extensions;
 using PluginInstance.Methods.UpdateReserveLogic;
 using PluginInstance.Helpers;
@@ -792,8 +789,8 @@ namespace PluginInstance.RpcMethods
                                 session.ChangeOrderItemComment(dishFromDordevio.Comment, reserve.Order, productItemStub);
                             }
                             FillOrderItemModifiers(dishFromDordevio.Modifiers, product1, session, reserve.Order, productItemStub);
-                            var orderProductItem = PluginContext.Operations.SubmitChanges(session, credentials).Get(productItemStub);
-                            dishFromDordevio.ItemId = orderProductItem.Id;
+                            var addedProductItem = PluginContext.Operations.SubmitChanges(session, credentials).Get(productItemStub);
+                            dishFromDordevio.ItemId = addedProductItem.Id;
                             continue;
                         case Actions.Update:
 

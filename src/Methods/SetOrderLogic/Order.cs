@@ -20,7 +20,7 @@ namespace PluginInstance.Methods.SetOrderLogic
         /// </summary>
         public static void SetOrder(IOrder order, IReserve reserve = null, bool isOrderClosed = false, bool cancelBecausePrePaysStorned = false)
         {
-            Guest guest = reserve == null ? null : GuestHelper.GetGuestInfo(reserve);
+            Guest guest = reserve == null ? null : UpdateReserveLogic.Reserves.GetGuestInfo(reserve);
 
             ItemConverter itemConverter = new ItemConverter(order, false);
             var resultList = itemConverter.ResultList;
@@ -75,7 +75,7 @@ namespace PluginInstance.Methods.SetOrderLogic
 
             if (reserve != null)
             {
-                guest = GuestHelper.GetGuestInfo(reserve);
+                guest = UpdateReserveLogic.Reserves.GetGuestInfo(reserve);
             }
 
             var ordersInfo = splittedOrderDictionary.Item2.Orders;
@@ -157,13 +157,13 @@ namespace PluginInstance.Methods.SetOrderLogic
     {
         private const string _fileName = "setOrderCache.json";
 
-        public LormeDor.Common.Cache.SerializableCache<SetOrderCacheData> Cache { get; set; }
+        public Get.Common.Cache.SerializableCache<Guid, SetOrderCacheData> Cache { get; set; }
 
         string _cacheFilePath = System.IO.Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), _fileName);
 
         public SetOrderCache()
         {
-            Cache = new LormeDor.Common.Cache.SerializableCache<SetOrderCacheData>(_cacheFilePath);
+            Cache = new Get.Common.Cache.SerializableCache<Guid, SetOrderCacheData>(_cacheFilePath, Formatting.None);
         }
     }
 }

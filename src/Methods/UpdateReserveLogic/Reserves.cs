@@ -10,7 +10,8 @@ using Resto.Front.Api.Data.Payments;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static PluginInstance.RpcMethods.UpdateReserveLogic.UpdateReserveDTO;
+using PluginInstance.RpcMethods.UpdateReserveLogic.UpdateReserveDTO;
+using static PluginInstance.PluginInstance;
 
 namespace PluginInstance.Methods.UpdateReserveLogic
 {
@@ -32,7 +33,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 tablesId.Add(table.Id.ToString());
             }
 
-            Guest Guest = GuestHelper.GetGuestInfo(handledReserveation);
+            Guest Guest = Reserves.GetGuestInfo(handledReserveation);
             // A placeholder phone number is sent as null so the service does not store it.
             // Phones[0] throws when the guest has no phones.
             Guest.Phones[0] = Guest.Phones[0] == "+70000000000" ? null : Guest.Phones[0];

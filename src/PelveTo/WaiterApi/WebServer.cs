@@ -7,6 +7,7 @@ using Owin;
 using PluginInstance.Properties;
 using Resto.Front.Api;
 using PluginInstance;
+using static PluginInstance.PluginInstance;
 
 namespace PluginInstance.PelveTo.WaiterApi
 {

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using PluginInstance.Methods.SetOrderLogic;
+using SetOrderDTO = PluginInstance.Methods.SetOrderLogic.SetOrderDTO;
 using PluginInstance.PelveTo.Dto.Certificate;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using PluginInstance.Methods.SetOrderLogic;
+using SetOrderDTO = PluginInstance.Methods.SetOrderLogic.SetOrderDTO;
 using PluginInstance.PelveTo.Dto.Certificate;
 using PluginInstance.PelveTo.Dto.Transaction;
 using Resto.Front.Api;
@@ -16,13 +17,13 @@ namespace PluginInstance.PelveTo.Dtos.WindowContent
     public class WindowContentRequest : BaseOrder
     {
         public WindowContentRequest(
-            Guid guid, DateTime createdAt, decimal orderSum, List<SetOrderDTO.Item> items, ICollection<string> promocodes, OrderCertificatesInfo certificates, WindowSize windowSize) : base(guid, createdAt, orderSum, items, promocodes, certificates)
+            Guid orderId, DateTime openDateTime, decimal resultSum, List<SetOrderDTO.Item> itemList, ICollection<string> promocodeList, OrderCertificatesInfo certificates, WindowSize windowSize) : base(orderId, openDateTime, resultSum, itemList, promocodeList, certificates)
         {
             WindowSize = windowSize;
 
             // The order is read again by id to reach its reservation and customers, which the base
             // fields do not carry.
-            Resto.Front.Api.Data.Orders.IOrder order = PluginContext.Operations.GetOrderById(guid);
+            Resto.Front.Api.Data.Orders.IOrder order = PluginContext.Operations.GetOrderById(orderId);
 
             Reserve = order.Reserve == null
                 ? null

@@ -1,0 +1,13 @@
+namespace PluginInstance.PelveTo.SplittedOrderLogic.Models
+{
+    /// <summary>
+    /// State of one part of a split order.
+    /// </summary>
+    public enum SpittedOrderState
+    {
+        Bill,
+        BillCanceled,
+        Deleted,
+        Closed
+    }
+}
