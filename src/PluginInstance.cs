@@ -33,6 +33,7 @@ using Resto.Front.Api.Extensions;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Screens;
+using Resto.Front.Api.Data.View;
 using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
@@ -76,6 +77,8 @@ public class PluginInstance : IPluginInstance, IDisposable
     public static PluginSettingsResponse CurrentPluginSettings;
     private const string RestartWsButtonCaption = "Restart WS";
     private const string SendStaffButtonCaption = "Send Staff";
+    private const string SetTablesButtonCaption = "Set Tables";
+    private const string StartWsButtonCaption = "Start WS";
     /// <summary>
     /// This initializer runs before the one for _rPCMethods further down, so the array holds null
     /// unless the field order changes.
@@ -133,6 +136,8 @@ public class PluginInstance : IPluginInstance, IDisposable
     {
         SendStaffButtonCaption,
         RestartWsButtonCaption,
+        SetTablesButtonCaption,
+        StartWsButtonCaption,
         Resource.DordevioPluginSettingsButtonCaption
     };
 
@@ -283,6 +288,17 @@ public class PluginInstance : IPluginInstance, IDisposable
             case SendStaffButtonCaption:
                 SendStaff();
                 return;
+            case SetTablesButtonCaption:
+                SetTables(tuple.Item1, tuple.Item2);
+                return;
+            case StartWsButtonCaption:
+                if (CurrentPluginSettings.Reserve.Active)
+                {
+                    StartWsButtonHandler(tuple.Item1, tuple.Item2);
+                    return;
+                }
+
+                break;
         }
         
         // The settings caption comes from resources, so it is matched here after the switch, which
@@ -299,7 +315,9 @@ public class PluginInstance : IPluginInstance, IDisposable
     }
 
     public void UpdateConfig(InstanceConfigurations newConfig)
-    { }
+    {
+        ConfigService.UpdateConfigFile(newConfig);
+    }
 
     private void TryStartReserve((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) tuple)
     {
@@ -785,6 +803,36 @@ public class PluginInstance : IPluginInstance, IDisposable
 
     public void PluginSettingsButtonCallback((IViewManager viewManager, IReceiptPrinter receiptPrinter) tuple)
     {
+        try
+        {
+            // Both values are asked one after the other, prefilled with the saved ones; a cancelled
+            // dialog leaves the settings as they are.
+            var configUrl = ConfigService.ConfigManager.GetParameter<string>(PluginConfigHelper.ConfigServerUrlParameterName);
+            var configToken = ConfigService.ConfigManager.GetParameter<string>(PluginConfigHelper.ConfigTokenParameterName);
+            if (!(tuple.viewManager.ShowExtendedKeyboardDialog(PluginConfigHelper.ConfigServerUrlParameterName, configUrl.Value,
+                    false, int.MaxValue, false, false, false, false) is StringInputDialogResult newUrl) ||
+                !(tuple.viewManager.ShowExtendedKeyboardDialog(PluginConfigHelper.ConfigTokenParameterName, configToken.Value,
+                    false, int.MaxValue, false, false, false, false) is StringInputDialogResult newToken))
+                return;
+
+            configUrl.Value = newUrl.Result;
+            configToken.Value = newToken.Result;
+            ConfigService.ConfigManager.SaveParametersToJson();
+            OnConfigChangedFromInstance?.Invoke(this, new InstanceConfigurations
+            {
+                Main = new Dictionary<string, object>
+                {
+                    { PluginConfigHelper.ConfigServerUrlParameterName, newUrl.Result },
+                    { PluginConfigHelper.ConfigTokenParameterName, newToken.Result }
+                }
+            });
+            OnRequestRebootFromInstance?.Invoke(this, true);
+        }
+        catch (Exception e)
+        {
+            PluginContext.Log.Error($"Got {e.GetType().Name} in {nameof(PluginSettingsButtonCallback)}", e);
+            tuple.viewManager.ShowErrorPopup(Resource.DordevioPluginSettingsInternalErrorMessage);
+        }
     }
 
     public static void StartWsButtonHandler(IViewManager viewManager, IReceiptPrinter receiptPrinter)
@@ -823,7 +871,8 @@ public class PluginInstance : IPluginInstance, IDisposable
 
     /// <summary>
     /// Disposing the composite unregisters every notification, payment system, handler and the
-    /// waiter web server; a remoting exception during teardown is swallowed.
+    /// waiter web server; a remoting exception during teardown is swallowed. The launcher is told
+    /// once everything is disposed.
     /// </summary>
     public void Dispose()
     {
@@ -834,5 +883,7 @@ public class PluginInstance : IPluginInstance, IDisposable
         catch (System.Runtime.Remoting.RemotingException ex)
         {
         }
+
+        OnInstanceDisposed?.Invoke(this, EventArgs.Empty);
     }
 }

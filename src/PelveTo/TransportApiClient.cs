@@ -35,7 +35,7 @@ namespace PluginInstance.PelveTo
                 _httpClient = new HttpClient(httpHandler)
                 {
                     Timeout = TimeSpan.FromMinutes(1),
-                    BaseAddress = new Uri("https://api-ru.iiko.services/api/1/"),
+                    BaseAddress = new Uri(PluginInstance.CurrentPluginSettings.TransportSettings.ApiAddress ?? "https://api-ru.iiko.services/api/1/"),
                 };
                 // The token has to be fetched before the header is set, because the header reads
                 // _token.

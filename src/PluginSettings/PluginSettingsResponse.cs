@@ -40,6 +40,9 @@ namespace PluginInstance.PluginSettings
 
         [JsonProperty("organization_id")]
         public string OrganizationId { get; set; }
+
+        [JsonProperty("api_address")]
+        public string ApiAddress { get; set; }
     }
 
     /// <summary>

@@ -209,7 +209,7 @@ namespace PluginInstance.RpcMethods
         [JsonRpcMethod]
         public object GetCurrentTime()
         {
-            string nowDate = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss+hh");
+            string nowDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzzz");
 
             var newObject = new
             {
