@@ -394,7 +394,7 @@ namespace PluginInstance.RpcMethods
                 {
                     foreach (ITable table in reserve.Tables)
                     {
-                        ReservesIDAndTablesDictionary.Add(table, reserve.Id);
+                        ReservesIDAndTablesDictionary[table] = reserve.Id;
                     }
                 }
 

@@ -266,9 +266,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                             dish.ItemId = item.Id;
                             dish.DishId = ((IOrderCompoundItem)item).PrimaryComponent.Product.Id;
                             dish.Count = (int)((IOrderCompoundItem)item).Amount;
-                            // Unlike the product case, this reads Comment.Comment without a null
-                            // check on Comment.
-                            dish.Comment = String.IsNullOrEmpty(((IOrderCompoundItem)item).Comment.Comment) ? String.Empty : ((IOrderCompoundItem)item).Comment.Comment;
+                            dish.Comment = String.IsNullOrEmpty(((IOrderCompoundItem)item).Comment?.Comment) ? String.Empty : ((IOrderCompoundItem)item).Comment.Comment;
                             if (dishes.Any(d => d.ItemId == dish.ItemId))
                             {
                                 dishes.RemoveAll(d => d.ItemId == dish.ItemId);

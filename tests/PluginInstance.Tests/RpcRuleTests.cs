@@ -1,0 +1,142 @@
+using System;
+using System.Linq;
+using FrontHost;
+using Newtonsoft.Json.Linq;
+using Resto.Front.Api.Data.Brd;
+using Xunit;
+using static PluginInstance.Tests.ReservationTests;
+
+namespace PluginInstance.Tests
+{
+    [Collection(PluginCollection.Name)]
+    public class RpcRuleTests
+    {
+        private readonly PluginFixture _fixture;
+
+        public RpcRuleTests(PluginFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        private Front Front => _fixture.Front;
+
+        [Theory]
+        [InlineData(60, 10, false, 10)]
+        [InlineData(-30, 60, true, 60)]
+        [InlineData(-5, 10, true, 15)]
+        [InlineData(-120, 10, true, 10)]
+        public void UpdateReserve_MovesPastStartAndFloorsRunningDuration(int minutes, int duration, bool moved, int expectedDuration)
+        {
+            var date = DateTime.Now.AddMinutes(minutes);
+            var called = DateTime.Now;
+
+            var reply = Call(_fixture, "UpdateReserve", ReserveParams(null, date, duration, "other", TableId(Front, 2)))["result"];
+            _fixture.Idle();
+
+            var reserve = Front.FindReserve((Guid)reply["guid"]);
+            Assert.Equal(expectedDuration, (int)reply["duration"]);
+            Assert.Equal(TimeSpan.FromMinutes(expectedDuration), reserve.Duration);
+            // A start in the past becomes three minutes from the call.
+            var expectedStart = moved ? called.AddMinutes(3) : date;
+            Assert.True(Math.Abs((reserve.EstimatedStartTime - expectedStart).TotalSeconds) < (moved ? 30 : 2), reserve.EstimatedStartTime.ToString("O"));
+        }
+
+        [Theory]
+        [InlineData("cancel", ReserveCancelReason.ClientRefused)]
+        [InlineData("not_come", ReserveCancelReason.ClientNotAppeared)]
+        public void UpdateReserve_CancelsWithReasonAndNothingElse(string status, ReserveCancelReason reason)
+        {
+            var id = NewReserve(_fixture, 600, 60, TableId(Front, 2));
+            var parameters = ReserveParams(id, DateTime.Now.AddMinutes(900), 30, status, TableId(Front, 3));
+            parameters["comment"] = "not applied";
+
+            var reply = Call(_fixture, "UpdateReserve", parameters);
+            _fixture.Idle();
+
+            Assert.Equal(id, (Guid)reply["result"]["guid"]);
+            var reserve = Front.FindReserve(id);
+            Assert.Equal(ReserveStatus.Closed, reserve.Status);
+            Assert.Equal(reason, reserve.CancelReason);
+            Assert.Equal(string.Empty, reserve.Comment);
+            Assert.Equal(TimeSpan.FromMinutes(60), reserve.Duration);
+        }
+
+        [Fact]
+        public void Rpc_ErrorsOfFailingAndUnknownMethods()
+        {
+            var failed = Call(_fixture, "UpdateReserve", ReserveParams(null, DateTime.Now.AddHours(1), 60, "other", Guid.NewGuid()));
+            Assert.Equal(-27000, (int)failed["error"]["code"]);
+            Assert.Contains("Не удалось найти стол", (string)failed["error"]["message"]);
+
+            Assert.Equal(-32601, (int)Call(_fixture, "NoSuchMethod", new JObject())["error"]["code"]);
+            // GetReserve catches nothing itself, so its failure is an internal error, not -27000.
+            Assert.Equal(-32603, (int)Call(_fixture, "GetReserve", new JObject { ["guid"] = Guid.NewGuid() })["error"]["code"]);
+            Assert.True(_fixture.Services.Reservation.IsConnected);
+        }
+
+        [Fact]
+        public void ReserveChanges_ClosedWithoutReasonIsComeAndLinkedCancelIsNotSent()
+        {
+            var reserve = NewFrontReserve("reserve new Pavel 13 in=1500");
+            _fixture.Run("reserve start " + reserve.Id);
+            var started = Sent(_fixture, reserve.Id);
+
+            // Closed without a cancel reason while the cafe session is open: the guests came.
+            _fixture.Run("reserve close " + reserve.Id);
+            var closed = Sent(_fixture, reserve.Id);
+            Assert.NotEqual((string)started["registerTime"], (string)closed["registerTime"]);
+            Assert.Equal("come", (string)closed["status"]);
+            Assert.NotEqual(JTokenType.Null, closed["comingTime"].Type);
+            Assert.Equal(JTokenType.Null, closed["closingTime"].Type);
+
+            // A cancelled reserve whose order is still linked to it is not reported as cancelled.
+            var linked = NewFrontReserve("reserve new Pavel 13 in=1600");
+            _fixture.Run("reserve start " + linked.Id);
+            var before = Sent(_fixture, linked.Id);
+            _fixture.Run("reserve cancel " + linked.Id);
+            Assert.Equal(ReserveStatus.Closed, Front.FindReserve(linked.Id).Status);
+            Assert.Equal(before.ToString(), Sent(_fixture, linked.Id).ToString());
+        }
+
+        [Fact]
+        public void ReserveUpdates_MarkDishesAndDepositsAddUpdateDelete()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 12 in=1700 burger");
+            var burger = banquet.Order.Items.Single().Id;
+            var sent = Sent(_fixture, banquet.Id);
+            Assert.Equal(("banquet", true), ((string)sent["type"], (bool)sent["isBanquet"]));
+            Assert.Equal(new[] { burger + " Add" }, Marks(sent["dishes"], "itemId"));
+            Assert.Empty(sent["deposits"]);
+
+            _fixture.Run("order pay " + banquet.Order.Number + " Cash 300 prepay");
+            var prepay = Front.FindReserve(banquet.Id).Order.Payments.Single().Id;
+            sent = Sent(_fixture, banquet.Id);
+            Assert.Equal(new[] { burger + " Update" }, Marks(sent["dishes"], "itemId"));
+            Assert.Equal(new[] { prepay + " Add" }, Marks(sent["deposits"], "guid"));
+            Assert.Equal(300, (decimal)sent["deposits"][0]["sum"]);
+
+            // The service names a dish line and a deposit that the front does not have.
+            var ghostDish = Guid.NewGuid();
+            var ghostDeposit = Guid.NewGuid();
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, (int)banquet.Duration.TotalMinutes, "other", TableId(Front, 12));
+            update["dishes"] = new JArray(Dish(Salad, 1, "Update", ghostDish));
+            update["deposits"] = new JArray(new JObject { ["guid"] = ghostDeposit, ["paymentTypeId"] = Cash, ["sum"] = 100, ["action"] = "Update" });
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+            _fixture.Run("reserve change " + banquet.Id + " comment=first");
+            _fixture.Run("reserve change " + banquet.Id + " comment=second");
+
+            sent = Sent(_fixture, banquet.Id);
+            Assert.Equal(new[] { burger + " Update", ghostDish + " Delete" }.OrderBy(m => m), Marks(sent["dishes"], "itemId").OrderBy(m => m));
+            Assert.Equal(new[] { prepay + " Update", ghostDeposit + " Delete" }.OrderBy(m => m), Marks(sent["deposits"], "guid").OrderBy(m => m));
+        }
+
+        private IReserve NewFrontReserve(string command)
+        {
+            _fixture.Run(command);
+            return Front.Reserves.Last();
+        }
+
+        private static string[] Marks(JToken lines, string idName) => lines.Select(l => l[idName] + " " + l["action"]).ToArray();
+    }
+}
