@@ -141,7 +141,7 @@ namespace PluginInstance.PelveTo
         /// <summary>
         /// Reads and logs the whole reply before checking its status. On success the body is
         /// returned as raw text or deserialized; otherwise it is read as UnsuccessfulResponse, and
-        /// its Code and Message fill the resource text of the thrown ApiResponseException.
+        /// its Message fills the resource text of the thrown ApiResponseException.
         /// </summary>
         private static async Task<TResponse> ProcessResponseAsync<TResponse>(HttpResponseMessage httpResponse, string source)
         {
@@ -166,7 +166,7 @@ namespace PluginInstance.PelveTo
             }
 
             var unsuccessfulResponse = JsonConvert.DeserializeObject<UnsuccessfulResponse>(responseString);
-            throw new ApiResponseException(string.Format(Resource.ApiClientUnsuccessfullResponseError, unsuccessfulResponse.Code, unsuccessfulResponse.Message));
+            throw new ApiResponseException(string.Format(Resource.ApiClientUnsuccessfullResponseError, unsuccessfulResponse.Message));
         }
 
         public void Dispose()
