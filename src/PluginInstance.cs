@@ -240,7 +240,7 @@ public class PluginInstance : IPluginInstance, IDisposable
             OrdersStateQueue = new OrderStateQueue();
 
                             // Registers a test menu item that activates a chosen New reserve; it
-                            // authenticates with a fixed pin string.
+                            // authenticates with the PIN of the ReserveActivationPin setting.
                             _subscriptions.Add(Resto.Front.Api.PluginContext.Operations.AddButtonToPluginsMenu(
                     "Dordevio TEST: StartReserve", this.TryStartReserve));
         }
@@ -334,7 +334,7 @@ public class PluginInstance : IPluginInstance, IDisposable
                 return;
 
             var chosenReserve = reserves[reserveChooseIndex];
-            var authResult = Operations.AuthenticateByPin("YOUR_PIN");
+            var authResult = Operations.AuthenticateByPin(ConfigService.ReserveActivationPin.Value);
 
             var editSession = Operations.CreateEditSession();
 

@@ -34,7 +34,7 @@ namespace PluginInstance.Helpers
         {
             try
             {
-                var credentials = PluginContext.Operations.AuthenticateByPin("YOUR_PIN");
+                var credentials = PluginContext.Operations.AuthenticateByPin(PluginInstance.ConfigService.ReserveActivationPin.Value);
                 var editSession = PluginContext.Operations.CreateEditSession();
                 var stub = editSession.ActivateReserve(reserve);
                 if (guestName != null)

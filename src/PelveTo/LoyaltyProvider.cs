@@ -49,9 +49,9 @@ namespace PluginInstance.PelveTo
         public static readonly string Sourse = "[PelveTo.LoyaltyProvider]:";
         /// <summary>
         /// Evaluated once, when the class is first used. Every order change in this class runs
-        /// under these credentials.
+        /// under these credentials, those of the PIN in the LoyaltyPin setting.
         /// </summary>
-        public static readonly ICredentials Credentials = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
+        public static readonly ICredentials Credentials = PluginContext.Operations.AuthenticateByPin(PluginInstance.ConfigService.LoyaltyPin.Value);
 
         public static GuestRegistrationForm GuestRegistrationWindow { get; private set; }
         public static ShowBalance ShowBalanceWindow { get; private set; }

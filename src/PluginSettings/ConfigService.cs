@@ -25,6 +25,15 @@ namespace PluginInstance.PluginSettings
         internal readonly ConfigParameter<string> ConfigToken =
             new ConfigParameter<string>(PluginConfigHelper.ConfigTokenParameterName, PluginConfigHelper.DefaultConfigToken, false, false);
 
+        internal readonly ConfigParameter<string> LoyaltyPin =
+            new ConfigParameter<string>(nameof(LoyaltyPin), PluginConfigHelper.DefaultLoyaltyPin, false, false);
+
+        internal readonly ConfigParameter<string> ReserveActivationPin =
+            new ConfigParameter<string>(nameof(ReserveActivationPin), PluginConfigHelper.DefaultReserveActivationPin, false, false);
+
+        internal readonly ConfigParameter<string> ReserveServicePin =
+            new ConfigParameter<string>(nameof(ReserveServicePin), PluginConfigHelper.DefaultReserveServicePin, false, false);
+
         public ConfigManager ConfigManager { get; }
 
         private readonly List<IBaseParameter> _baseParameters;
@@ -34,7 +43,10 @@ namespace PluginInstance.PluginSettings
             _baseParameters = new List<IBaseParameter>
             {
                 ConfigUrl,
-                ConfigToken
+                ConfigToken,
+                LoyaltyPin,
+                ReserveActivationPin,
+                ReserveServicePin
             };
 
             ConfigManager =

@@ -30,5 +30,15 @@ namespace PluginInstance.PluginSettings
         internal const string ConfigServerUrlParameterName = nameof(ConfigService.ConfigUrl);
 
         internal const string ConfigTokenParameterName = nameof(ConfigService.ConfigToken);
+
+        /// <summary>
+        /// PINs of the front users whose rights the plugin's own changes run under: loyalty order
+        /// changes, reserve activation, and reserves and orders made for the reservation service.
+        /// </summary>
+        internal const string DefaultLoyaltyPin = "PIN_PLACEHOLDER";
+
+        internal const string DefaultReserveActivationPin = "YOUR_PIN";
+
+        internal const string DefaultReserveServicePin = "YOUR_PIN_CODE";
     }
 }

@@ -479,7 +479,7 @@ namespace PluginInstance.RpcMethods
                 // авторизуемся под юзера, так как для мутации нужны права
                 IClient client = null;
                 IEditSession editSession = PluginContext.Operations.CreateEditSession();
-                ICredentials credentials = PluginContext.Operations.AuthenticateByPin("YOUR_PIN_CODE");
+                ICredentials credentials = PluginContext.Operations.AuthenticateByPin(PluginInstance.ConfigService.ReserveServicePin.Value);
                 // excessive comment shortening
                 reserveObj.Comment = reserveObj.Comment.Length > 250 ? reserveObj.Comment.Substring(0, 250) : reserveObj.Comment;
 
