@@ -135,9 +135,8 @@ namespace PluginInstance
 
                 LoyaltyHelper.FillDiscountsForItems(order, itemConverter.ResultList);
 
-                // The request takes the amount entered in the window, not the capped
-                // bonusesToWriteOff, so both differ when the entry was above the order total.
-                var request = LoyaltyHelper.CreateTransactionRequest(order, guest.Id, transactionId, LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff);
+                // The request takes the capped bonusesToWriteOff, the same sum as the payment item.
+                var request = LoyaltyHelper.CreateTransactionRequest(order, guest.Id, transactionId, bonusesToWriteOff);
 
                 // Blocks synchronously on the async call; the payment hook waits until the service
                 // answers.

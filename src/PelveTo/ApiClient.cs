@@ -141,7 +141,8 @@ namespace PluginInstance.PelveTo
         /// <summary>
         /// Reads and logs the whole reply before checking its status. On success the body is
         /// returned as raw text or deserialized; otherwise it is read as UnsuccessfulResponse, and
-        /// its Message fills the resource text of the thrown ApiResponseException.
+        /// its Message (the body itself when it is empty or not JSON) fills the resource text of
+        /// the thrown ApiResponseException.
         /// </summary>
         private static async Task<TResponse> ProcessResponseAsync<TResponse>(HttpResponseMessage httpResponse, string source)
         {
@@ -165,8 +166,16 @@ namespace PluginInstance.PelveTo
                 return JsonConvert.DeserializeObject<TResponse>(responseString);
             }
 
-            var unsuccessfulResponse = JsonConvert.DeserializeObject<UnsuccessfulResponse>(responseString);
-            throw new ApiResponseException(string.Format(Resource.ApiClientUnsuccessfullResponseError, unsuccessfulResponse.Message));
+            UnsuccessfulResponse unsuccessfulResponse = null;
+            try
+            {
+                unsuccessfulResponse = JsonConvert.DeserializeObject<UnsuccessfulResponse>(responseString);
+            }
+            catch (JsonException)
+            {
+            }
+
+            throw new ApiResponseException(string.Format(Resource.ApiClientUnsuccessfullResponseError, unsuccessfulResponse?.Message ?? responseString));
         }
 
         public void Dispose()

@@ -48,10 +48,10 @@ namespace PluginInstance.PelveTo
                                 return true;
                             }
 
-                            // Any other inner exception is thrown out of the Handle callback, so
-                            // it leaves this method and the remaining inner exceptions are not
-                            // examined.
-                            throw agSubEx;
+                            // Any other inner exception is logged with the caller's name, as the
+                            // default branch does, and counts as handled.
+                            PluginContext.Log.Error($"Got {agSubEx.GetType()} in {exceptionCallerName}", agSubEx);
+                            return true;
                         });
                         break;
                     }

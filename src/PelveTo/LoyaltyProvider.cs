@@ -141,11 +141,10 @@ namespace PluginInstance.PelveTo
             }
             catch (Exception err)
             {
-                // makeDiscountsResponse.Order is read again here, so an exception whose cause is a
-                // null Order would be thrown again from inside this catch.
+                // makeDiscountsResponse.Order is read again here and may be null.
                 operationService.AddErrorMessage(
                     string.Format(Properties.Resource.LoyaltyProviderAddDiscountToOrderErrorMessage,
-                    makeDiscountsResponse.Order.DiscountSumStr,
+                    makeDiscountsResponse.Order?.DiscountSumStr,
                     err.InnerException != null ? err.InnerException.Message : err.Message),
                     "Pelveto",
                     TimeSpan.FromSeconds(3));
@@ -205,7 +204,9 @@ namespace PluginInstance.PelveTo
             }
             catch (Exception e)
             {
+                // Logged here, then passed on, so CheckLoyaltyResponse tells the user.
                 PluginContext.Log.Error($"Got {e.GetType()} in {nameof(FillOrderItemsDiscountsDictionary)}", e);
+                throw;
             }
         }
 
@@ -284,9 +285,10 @@ namespace PluginInstance.PelveTo
 
         /// <summary>
         /// Every external data deletion and the loyalty discount removal are sent in one edit
-        /// session. Clients are removed only after that session succeeds.
+        /// session. Clients are removed only after that session succeeds. False when a change
+        /// failed.
         /// </summary>
-        public static void UncheckinGuest(IOrder order, IOperationService operationService)
+        public static bool UncheckinGuest(IOrder order, IOperationService operationService)
         {
             var orderExternalDataGuestInfo = order.TryGetOrderExternalDataByKey(GuestInfoKey);
             GuestRegistrationResponse registrationResponse = null;
@@ -315,26 +317,31 @@ namespace PluginInstance.PelveTo
             {
                 operationService.SubmitChanges(editSession, Credentials);
 
+                // Each removal is made on the order as it is now, since every change makes the
+                // previous copy stale.
+                order = operationService.GetOrderById(order.Id);
                 if (order.CustomerIds.Any())
                     foreach (var clientId in order.CustomerIds)
-                        operationService.RemoveOrderClient(order, operationService.GetClientById(clientId), Credentials);
+                        operationService.RemoveOrderClient(operationService.GetOrderById(order.Id), operationService.GetClientById(clientId), Credentials);
             }
             catch (Exception e)
             {
                 HandleExceptionHelper.Handle(e, nameof(UncheckinGuest));
+                return false;
             }
-            // The notification is shown even if the changes failed. Name and surname are null when
-            // no guest data was stored.
+            // The notification is shown only when the changes succeeded. Name and surname are null
+            // when no guest data was stored.
             PluginContext.Operations.AddNotificationMessage(string.Format(Properties.Resource.LoyaltyProviderSuccessfullyChecoutGuestMessage, registrationResponse?.Name, registrationResponse?.Surname), "PelveTo");
+            return true;
         }
 
         public static async Task TryUncheckinGuest()
         {
             try
             {
-                // Runs in the background and is not awaited, so the caller returns at once.
-                // Exceptions inside the task never reach the catch below.
-                Task.Run(() =>
+                // Runs in the background; a caller that does not await it returns at once.
+                // Exceptions inside the task reach the catch below.
+                await Task.Run(() =>
                 {
                     var orderDataDeleted = false;
 
@@ -348,9 +355,12 @@ namespace PluginInstance.PelveTo
                             {
                                 PluginContext.Operations.TryEditCurrentOrder(tuple =>
                                 {
-                                    UncheckinGuest(tuple.Item1, tuple.Item2);
-                                    orderDataDeleted = true;
+                                    orderDataDeleted = UncheckinGuest(tuple.Item1, tuple.Item2);
                                 }); 
+                                // A failed check-out is tried again after a second, as a locked
+                                // order is.
+                                if (!orderDataDeleted)
+                                    Task.Delay(TimeSpan.FromSeconds(1)).Wait();
                             }
                         }
                         catch (EntityAlreadyInUseException)

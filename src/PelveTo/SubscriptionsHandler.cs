@@ -68,12 +68,11 @@ namespace PluginInstance.PelveTo
 				PluginContext.Log.Info(dordevioPaymentType == null ? "Get dordevio payment type equals null" : $"Get dordevio payment type {JsonConvert.SerializeObject(dordevioPaymentType)}");
 				if (LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff > 0m)
 				{
-					// Write-off is capped at the order total. For example, 500 bonuses on a 320.60
-					// order become 321, since Convert.ToInt32 rounds to the nearest integer and to
-					// even on .5.
+					// Write-off is capped at the order total, rounded down to whole bonuses. For
+					// example, 500 bonuses on a 320.60 order become 320.
 					if (LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff > obj.order.ResultSum)
 					{
-						LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff = Convert.ToInt32(obj.order.ResultSum);
+						LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff = Convert.ToInt32(Math.Floor(obj.order.ResultSum));
 					}
 					obj.operationService.AddOrderExternalDataWithRetries("AddedBonuses", LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff.ToString(), sendToRMS: false, order, LoyaltyProvider.Credentials);
 					if (!PluginInstance.CurrentPluginSettings.Loyalty.EnableCheckTransaction)
@@ -136,14 +135,15 @@ namespace PluginInstance.PelveTo
 					PluginContext.Log.Info(LoyaltyProvider.Sourse + "Return from before order bill cancelled handler, because he didn't send in dordevio");
 					return;
 				}
-				// Strip the stored transaction and bonus sum from the order being edited, so that
-				// the next bill or payment screen starts a new transaction instead of reusing a
-				// cancelled one.
+				// Strip the stored transaction, bonus sum and confirmation from the order being
+				// edited, so that the next bill or payment screen starts and checks a new
+				// transaction instead of reusing a cancelled one.
 				PluginContext.Operations.TryEditCurrentOrder(delegate((IOrder order, IOperationService operationService, IViewManager viewManager) tuple)
 				{
 					IEditSession editSession = tuple.operationService.CreateEditSession();
 					editSession.DeleteOrderExternalData("AddedTransactionId", tuple.order);
 					editSession.DeleteOrderExternalData("AddedBonuses", tuple.order);
+					editSession.DeleteOrderExternalData("ConfirmedTransaction", tuple.order);
 					tuple.operationService.SubmitChanges(editSession, LoyaltyProvider.Credentials);
 					PluginContext.Operations.AddNotificationMessage("Данные предварительной транзакции успешно удалены из заказа!", "PelveTo");
 				});
@@ -431,6 +431,7 @@ namespace PluginInstance.PelveTo
 		/// </summary>
 		public async void OrderClosed(EntityChangedEventArgs<IOrder> obj)
 		{
+			Transaction transaction = null;
 			try
 			{
 				IOrder order = obj.Entity;
@@ -438,6 +439,10 @@ namespace PluginInstance.PelveTo
 				{
 					return;
 				}
+				// Cached before the first await, so the change events that arrive while the
+				// service answers skip the order. Every path that confirms nothing removes it
+				// again, so a later change event can retry.
+				ClosedOrdersCache.AddOrUpdate(order);
 				// The bonus sum may have changed after the transaction was sent, so the
 				// transaction is updated before it is confirmed.
 				await LoyaltyHelper.SendUpdateTransactionIfBonusSumChangedAsync(order.TryGetOrderExternalDataByKey("AddedBonuses"), order);
@@ -452,16 +457,16 @@ namespace PluginInstance.PelveTo
 				int? transactionId = savedTransaction?.TransactionId ?? await LoyaltyHelper.CreateTransactionIfOrderClosedFromIikoWaiterAsync(order);
 				if (!transactionId.HasValue)
 				{
+					ClosedOrdersCache.Remove(order);
 					PluginContext.Log.Warn($"Confirmation transaction will be not send for order number: {order.Number} id: {order.Id}, because transaction id is null!");
 					return;
 				}
 				Transaction request = new Transaction(transactionId, order.Payments);
-				Transaction transaction = await ApiClient.Instance.PostRequestAsync<Transaction, Transaction>(request, "loyalty/transaction/confirm", "OrderClosed");
-				if (transaction != null)
+				transaction = await ApiClient.Instance.PostRequestAsync<Transaction, Transaction>(request, "loyalty/transaction/confirm", "OrderClosed");
+				if (transaction == null)
 				{
-					// Cache the order only after the service answers, so a failed confirm can be
-					// retried on a later change event.
-					ClosedOrdersCache.AddOrUpdate(order);
+					ClosedOrdersCache.Remove(order);
+					return;
 				}
 				if ((transaction.ShowInfo.Windows != null) || (transaction.ShowInfo.Popup != null))
 				{
@@ -470,6 +475,10 @@ namespace PluginInstance.PelveTo
 			}
 			catch (Exception e)
 			{
+				if (transaction == null)
+				{
+					ClosedOrdersCache.Remove(obj.Entity);
+				}
 				HandleExceptionHelper.Handle(e, "OrderClosed");
 			}
 		}

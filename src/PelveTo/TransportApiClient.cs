@@ -73,7 +73,7 @@ namespace PluginInstance.PelveTo
         /// <summary>
         /// Получает токен для авторизации.
         /// </summary>
-        private async Task GetToken()
+        private async Task GetToken(bool renewOnUnauthorized = true)
         {
             try
             {
@@ -86,13 +86,17 @@ namespace PluginInstance.PelveTo
                     JsonConvert.DeserializeObject<AuthorizationDto>(
                         await tokenResponse.Content.ReadAsStringAsync());
                 
-                // A 401 that carries no error description leads to another token request. A 401
-                // that does carry one falls through to the exception below.
+                // A 401 that carries no error description leads to one more token request, whose
+                // result is kept. A 401 that does carry one falls through to the exception below.
+                // An empty body gives no token object.
                 if (tokenResponse.StatusCode == HttpStatusCode.Unauthorized &&
-                    string.IsNullOrEmpty(token.ErrorDescription))
-                    await GetToken();
+                    string.IsNullOrEmpty(token?.ErrorDescription) && renewOnUnauthorized)
+                {
+                    await GetToken(false);
+                    return;
+                }
 
-                if (!string.IsNullOrEmpty(token.ErrorDescription))
+                if (!string.IsNullOrEmpty(token?.ErrorDescription))
                     throw new ApplicationException(
                         $"{token.ErrorDescription}{Resource.TransportApiClintIncorrectTokenError}");
 
@@ -115,7 +119,7 @@ namespace PluginInstance.PelveTo
         /// Получает информацию о гостях
         /// </summary>
         public async Task<TransportCustomerInfoResponse> GetGuestInfo(string guestSearchData,
-            CustomerSearchType requestSearchType)
+            CustomerSearchType requestSearchType, bool renewOnUnauthorized = true)
         {
             try
             {
@@ -138,14 +142,14 @@ namespace PluginInstance.PelveTo
                 }
 
                 // On a 401 the token is renewed and the shared default header is replaced, which
-                // affects every later request. The same lookup is then retried, and it will renew
-                // again if it still gets a 401.
-                if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized)
+                // affects every later request. The same lookup is then retried once; a second 401
+                // gives null.
+                if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized && renewOnUnauthorized)
                 {
                     await GetToken();
                     _httpClient.DefaultRequestHeaders.Authorization =
                         new AuthenticationHeaderValue("Bearer", _token);
-                    return await GetGuestInfo(guestSearchData, requestSearchType);
+                    return await GetGuestInfo(guestSearchData, requestSearchType, false);
                 }
             }
             catch (Exception e)

@@ -19,7 +19,7 @@ namespace PluginInstance.PelveTo
         /// </summary>
         public static async Task SendDictionariesAsync()
         {
-            Task.WhenAll(new List<Task>
+            await Task.WhenAll(new List<Task>
             {
                 SendCategoriesAsync(),
                 SendDiscountsAsync(),

@@ -1,5 +1,11 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -92,6 +98,94 @@ namespace PluginInstance.Tests
             }
 
             Assert.Equal(markup, ChequeMarkup(Do("order bill " + order))?.ToString(SaveOptions.DisableFormatting));
+        }
+
+        [Fact]
+        public void AnyOtherInnerExceptionOfAnAggregateIsLoggedAsHandled()
+        {
+            Front.Launcher.Assembly.GetType("PluginInstance.PelveTo.HandleExceptionHelper", true).GetMethod("Handle")
+                .Invoke(null, new object[] { new AggregateException(new InvalidOperationException("lost")), "RuleTest", null });
+
+            Assert.True(Fixture.HasLog("Got System.InvalidOperationException in RuleTest"));
+        }
+
+        [Fact]
+        public void TransportTokenIsRenewedOnceAndAnEmptyTokenReplyLeavesTheClientUsable()
+        {
+            var tokens = 0;
+            var lookups = 0;
+            // A 401 without a description, then tokens that the lookup never accepts.
+            using (var transport = new FakeTransport(path => path.EndsWith("access_token")
+                       ? ++tokens == 1 ? (401, "{}") : (200, "{\"token\":\"t" + tokens + "\"}")
+                       : (401, "{\"message\":\"" + ++lookups + "\"}")))
+            {
+                var client = NewTransportClient(transport);
+                Assert.Equal("t2", client.GetType().GetField("_token", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(client));
+
+                var method = client.GetType().GetMethod("GetGuestInfo");
+                var lookup = (Task)method.Invoke(client, method.GetParameters()
+                    .Select((p, i) => i == 0 ? "+79990000001" : i == 1 ? Enum.ToObject(p.ParameterType, 0) : p.DefaultValue).ToArray());
+                Assert.True(lookup.Wait(TimeSpan.FromSeconds(20)));
+                Assert.Null(lookup.GetType().GetProperty("Result").GetValue(lookup));
+                Assert.Equal(2, lookups);
+            }
+
+            using (var transport = new FakeTransport(_ => (502, string.Empty)))
+            {
+                NewTransportClient(transport);
+            }
+        }
+
+        // A client of its own on the fake server; the shared one is made first, on the settings' address.
+        private object NewTransportClient(FakeTransport transport)
+        {
+            var type = Front.Launcher.Assembly.GetType("PluginInstance.PelveTo.TransportApiClient", true);
+            RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+            dynamic settings = Front.Launcher.Assembly.GetType("PluginInstance.PluginInstance").GetField("CurrentPluginSettings").GetValue(null);
+            string address = settings.TransportSettings.ApiAddress;
+            try
+            {
+                settings.TransportSettings.ApiAddress = transport.Address;
+                return Activator.CreateInstance(type, true);
+            }
+            finally
+            {
+                settings.TransportSettings.ApiAddress = address;
+            }
+        }
+
+        /// <summary>
+        /// A transport API on a loopback port that answers each request by its path as the test says.
+        /// </summary>
+        private sealed class FakeTransport : IDisposable
+        {
+            private readonly HttpListener _listener = new HttpListener();
+
+            public FakeTransport(Func<string, (int Status, string Body)> answer)
+            {
+                var port = new TcpListener(IPAddress.Loopback, 0);
+                port.Start();
+                Address = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+                port.Stop();
+                _listener.Prefixes.Add(Address);
+                _listener.Start();
+                Task.Run(async () =>
+                {
+                    while (_listener.IsListening)
+                    {
+                        var context = await _listener.GetContextAsync();
+                        var (status, body) = answer(context.Request.Url.AbsolutePath);
+                        context.Response.StatusCode = status;
+                        var bytes = Encoding.UTF8.GetBytes(body);
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                });
+            }
+
+            public string Address { get; }
+
+            public void Dispose() => _listener.Close();
         }
 
         private object AutoScanSettings()

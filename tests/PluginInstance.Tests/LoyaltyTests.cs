@@ -333,6 +333,24 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
+        public void J43_ChangesOfTheClosedOrderWhileItIsConfirmedConfirmItOnce()
+        {
+            var order = NewOrder("burger");
+            SetData(order, "GuestInfo", NewGuest().Json);
+            int Confirms() => Front.LogLines.Count(l => l.Contains("[OrderClosed] TO URL"));
+            var confirms = Confirms();
+            Do("order close " + order);
+            for (var i = 0; i < 5; i++)
+            {
+                SetData(order, "Note", i.ToString());
+            }
+
+            Assert.True(PluginFixture.Eventually(() => TransactionOf(order)?.Status == "confirmed"));
+            Fixture.Idle();
+            Assert.Equal(confirms + 1, Confirms());
+        }
+
+        [Fact]
         public void J44_StornoRollsBackTheTransactionAndChecksOutTheEditedOrder()
         {
             var guest = NewGuest();

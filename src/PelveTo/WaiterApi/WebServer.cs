@@ -63,7 +63,7 @@ namespace PluginInstance.PelveTo.WaiterApi
 
         private static string SendCommand(string command)
         {
-            var proc = new Process
+            using var proc = new Process
             {
                 StartInfo =
                 {
