@@ -481,7 +481,7 @@ namespace PluginInstance.RpcMethods
                 IEditSession editSession = PluginContext.Operations.CreateEditSession();
                 ICredentials credentials = PluginContext.Operations.AuthenticateByPin("YOUR_PIN_CODE");
                 // excessive comment shortening
-                reserveObj.Comment = reserveObj.Comment.Length > 250 ? reserveObj.Comment.Substring(0, 250) : reserveObj.Comment;
+                reserveObj.Comment = reserveObj.Comment?.Length > 250 ? reserveObj.Comment.Substring(0, 250) : reserveObj.Comment;
 
                 IReserve reserve;
                 var tableObjsList = new List<ITable>();
@@ -607,7 +607,7 @@ namespace PluginInstance.RpcMethods
                         editSession.ChangeReserveComment(reserveObj.Comment, reserve);
                         editSession.ChangeReserveEstimatedStartTime(newTime, reserve);
                         editSession.ChangeReserveGuestsCount(reserveObj.GuestCount, reserve);
-                        editSession.ChangeReserveReminder(bool.Parse(reserveObj.IsRemind.Value.ToString()), reserve);
+                        editSession.ChangeReserveReminder(reserveObj.IsRemind ?? false, reserve);
 
                         if (reserve.Status == ReserveStatus.New)
                         {

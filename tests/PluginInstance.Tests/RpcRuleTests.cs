@@ -61,6 +61,22 @@ namespace PluginInstance.Tests
             Assert.Equal(TimeSpan.FromMinutes(60), reserve.Duration);
         }
 
+        [Theory]
+        [InlineData("comment")]
+        [InlineData("isRemind")]
+        public void UpdateReserve_WithoutCommentOrRemindUpdatesTheReserve(string left)
+        {
+            var id = NewReserve(_fixture, 800, 60, TableId(Front, 2));
+            var parameters = ReserveParams(id, DateTime.Now.AddMinutes(800), 45, "other", TableId(Front, 2));
+            parameters.Remove(left);
+
+            var reply = Call(_fixture, "UpdateReserve", parameters);
+            _fixture.Idle();
+
+            Assert.Equal(id, (Guid)reply["result"]["guid"]);
+            Assert.Equal(TimeSpan.FromMinutes(45), Front.FindReserve(id).Duration);
+        }
+
         [Fact]
         public void Rpc_ErrorsOfFailingAndUnknownMethods()
         {

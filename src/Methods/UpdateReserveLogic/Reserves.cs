@@ -55,7 +55,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 Type = isBanquetOrder == true ? "banquet" : "reserve",
                 GuestCount = handledReserveation.GuestsCount,
                 Status = status,
-                Comment = handledReserveation.Comment.Length > 250 ? handledReserveation.Comment.Substring(0, 250) : handledReserveation.Comment,
+                Comment = handledReserveation.Comment?.Length > 250 ? handledReserveation.Comment.Substring(0, 250) : handledReserveation.Comment,
                 TablesIds = tablesId,
                 IsRemind = handledReserveation.ShouldRemind,
                 CancelReason = "",
