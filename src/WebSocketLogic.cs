@@ -1,7 +1,7 @@
 /*
  * Keeps one websocket link to the reservation service and serves it as a JSON-RPC endpoint. The
- * private constructor starts a timer and connects. Incoming text containing "method" is passed to
- * JsonRpcProcessor and the reply is sent back. Text containing "result" is queued in
+ * private constructor starts a timer and connects. An incoming message with a "method" member is
+ * passed to JsonRpcProcessor and the reply is sent back. Text containing "result" is queued in
  * PluginInstance.CallBackDataList under its lock for other code to read. The timer calls
  * ConnectionCheck, which reconnects a dead socket and falls back to PluginInstance.RestartWs if
  * reconnecting throws. GetNewInstance closes the current socket and timer before it builds a
@@ -11,6 +11,7 @@ using System;
 using System.Text;
 using System.Threading;
 using AustinHarris.JsonRpc;
+using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
 using WebSocketSharp;
 using static PluginInstance.PluginInstance;
@@ -74,9 +75,8 @@ namespace PluginInstance
                     // Each incoming message is processed with a new GUID as the second argument to
                     // Process.
                     var id = Guid.NewGuid();
-                    // Requests are told apart from replies by a plain substring test, so any text
-                    // containing "method" is treated as a call.
-                    if (e.Data.Contains("method"))
+                    // Requests are told apart from replies by their "method" member.
+                    if (JObject.Parse(e.Data)["method"] != null)
                     {
                         PluginContext.Log.Info($"\n ************************************** \n " +
                                                $"dordevio => IIKO : \n " +

@@ -8,7 +8,7 @@
  *   To the plugin: POST /rpc/{method} with a JSON params body sends that request (new id) to the
  *     connected plugin and answers the plugin's reply, waiting up to 60 s.
  * Every message both ways is logged to the console. The plugin tells requests from replies by
- * the text "method", so no answer sent to it contains that word.
+ * their "method" member.
  */
 using System;
 using System.Collections.Concurrent;
