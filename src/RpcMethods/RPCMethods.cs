@@ -701,14 +701,15 @@ namespace PluginInstance.RpcMethods
                             reserve = PluginContext.Operations.GetReserveById(reserve.Id);
                             IPaymentType prePaymentTypeFromDordevio = GetPaymentType(prePaymentFromDordevio.PaymentTypeId);
 
-                            if (reserve.Order.Payments.Any((IPaymentItem p) => p.Type.Id == prePaymentTypeFromDordevio.Id) && depositsFromCache.Any(r => r.DordevioItemId.HasValue && r.DordevioItemId == prePaymentFromDordevio.DordevioItemId))
-                            {
-                                continue;
-                            }
-
                             if (prePaymentTypeFromDordevio == null)
                             {
                                 PluginContext.Log.Error(string.Format("Can't find payment type by id {0} in iiko!", prePaymentFromDordevio.PaymentTypeId));
+                                continue;
+                            }
+
+                            if (reserve.Order.Payments.Any((IPaymentItem p) => p.Type.Id == prePaymentTypeFromDordevio.Id) && depositsFromCache.Any(r => r.DordevioItemId.HasValue && r.DordevioItemId == prePaymentFromDordevio.DordevioItemId))
+                            {
+                                continue;
                             }
 
                             var orderPrePaymentItem = something1.AddExternalPaymentItem(prePaymentFromDordevio.Sum, true, null, null, prePaymentTypeFromDordevio, reserve.Order);

@@ -147,6 +147,22 @@ namespace PluginInstance.Tests
             Assert.Equal(new[] { prepay + " Update", ghostDeposit + " Delete" }.OrderBy(m => m), Marks(sent["deposits"], "guid").OrderBy(m => m));
         }
 
+        [Fact]
+        public void UpdateReserve_LeavesOutADepositOfAnUnknownPaymentType()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 12 in=2100 burger");
+            _fixture.Run("order pay " + banquet.Order.Number + " Cash 200 prepay");
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, 100, "other", TableId(Front, 12));
+            update["deposits"] = new JArray(new JObject { ["paymentTypeId"] = Guid.NewGuid(), ["sum"] = 50, ["action"] = "Add" });
+
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+
+            var reserve = Front.FindReserve(banquet.Id);
+            Assert.Equal(TimeSpan.FromMinutes(100), reserve.Duration);
+            Assert.Equal(200, Assert.Single(reserve.Order.Payments).Sum);
+        }
+
         private IReserve NewFrontReserve(string command)
         {
             _fixture.Run(command);
