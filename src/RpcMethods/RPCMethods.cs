@@ -798,7 +798,7 @@ namespace PluginInstance.RpcMethods
                             Dish dishFromCache = dishesFromCache.FirstOrDefault(d => d.ItemId == dishFromDordevio.ItemId);
                             var orderCookingItemStub = reserve.Order.Items.FirstOrDefault(i => i.Id == dishFromDordevio.ItemId) as IOrderCookingItemStub;
 
-                            if (orderCookingItemStub == null)
+                            if (orderCookingItemStub == null || dishFromCache == null)
                             {
                                 continue;
                             }

@@ -163,6 +163,20 @@ namespace PluginInstance.Tests
             Assert.Equal(200, Assert.Single(reserve.Order.Payments).Sum);
         }
 
+        [Fact]
+        public void UpdateReserve_UpdateOfADishAddedInTheFrontDoesNotFail()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 13 in=2000 burger");
+            _fixture.Run("order add " + banquet.Order.Number + " salad");
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, 90, "other", TableId(Front, 13));
+            update["dishes"] = new JArray(Dish(Salad, 2, "Update", Front.FindReserve(banquet.Id).Order.Items.Last().Id));
+
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+
+            Assert.Equal(TimeSpan.FromMinutes(90), Front.FindReserve(banquet.Id).Duration);
+        }
+
         private IReserve NewFrontReserve(string command)
         {
             _fixture.Run(command);
