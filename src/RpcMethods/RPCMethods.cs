@@ -624,7 +624,7 @@ namespace PluginInstance.RpcMethods
                                 bool res = orderMod.Tables.Any(t => t.Id == tabl.Id);
                                 if (res == true)
                                 {
-                                    break;
+                                    continue;
                                 }
                                 existsTablix = true;
                             }

@@ -177,6 +177,19 @@ namespace PluginInstance.Tests
             Assert.Equal(TimeSpan.FromMinutes(90), Front.FindReserve(banquet.Id).Duration);
         }
 
+        [Fact]
+        public void UpdateReserve_AddedTableReachesTheOrder()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 12 in=1900 burger");
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, 120, "other", TableId(Front, 12));
+            ((JArray)update["tablesGUIDs"]).Add(TableId(Front, 13).ToString());
+
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+
+            Assert.Equal(new[] { 12, 13 }, Front.FindReserve(banquet.Id).Order.Tables.Select(t => t.Number).OrderBy(n => n));
+        }
+
         private IReserve NewFrontReserve(string command)
         {
             _fixture.Run(command);
