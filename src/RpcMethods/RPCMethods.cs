@@ -932,6 +932,10 @@ namespace PluginInstance.RpcMethods
                         throw new JsonRpcException(500, "Create Banquet Order Exception. " + error);
                     }
                     Guid modifierId = Guid.Parse(modifier.ModifierId.ToString());
+                    if (simpleModifiers != null && simpleModifiers.Any(x => x.Product.Id == modifierId))
+                    {
+                        continue;
+                    }
                     IProduct productModifier = PluginContext.Operations.TryGetProductById(modifierId);
                     if (productModifier == null)
                     {
