@@ -181,7 +181,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 return new List<Dish>();
             }
 
-            if (handledReserveation.Order != null && handledReserveation.Order.Items.Count > 0)
+            if (handledReserveation.Order != null)
             {
                 // A placeholder cache entry is created so dish changes can be tracked before the
                 // first full report; Update overwrites it with the complete object afterwards.
@@ -295,8 +295,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 return dishes;
             }
 
-            // An order with no items returns an empty list and the cache is not touched, so
-            // earlier cached dishes are not reported as deleted here.
+            // A reserve without an order returns an empty list and the cache is not touched.
             return new List<Dish>();
         }
 
