@@ -73,7 +73,7 @@ namespace PluginInstance
             // если все ордеры закрыты - удаляем бронь
             if (PelveTo.SplittedOrderLogic.SplittedOrdersBehavior.IsAllOrdersIsClosed(order) && reserve != null)
             {
-                PluginInstance.ReservesCache.DeleteReserve(order.Id);
+                PluginInstance.ReservesCache.DeleteReserve(basketId);
             }
 
             // если все ордеры удалены - удаляем бронь
