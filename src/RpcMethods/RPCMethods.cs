@@ -782,7 +782,7 @@ namespace PluginInstance.RpcMethods
                             if (product1.Scale != null)
                             {
                                 var scales = PluginContext.Operations.GetProductScaleSizes(product1.Scale);
-                                scale = (scales != null && scales.Count > 1) ? scales[0] : null;
+                                scale = (scales != null && scales.Count > 0) ? scales[0] : null;
                             }
                             var productItemStub = session.AddOrderProductItem(dishFromDordevio.Count, product1, reserve.Order, reserve.Order.Guests.First(), scale);
                             if (!String.IsNullOrEmpty(dishFromDordevio.Comment))
