@@ -15,11 +15,10 @@ namespace PluginInstance.Methods.SetOrderLogic
     {
         public List<SetOrderDTO.Item> ResultList { get; set; }
         /// <summary>
-        /// These are static, so every new instance overwrites them; two converters built at once on
-        /// different threads can mix loyalty and non-loyalty output.
+        /// Each converter keeps its own request kind and gift list.
         /// </summary>
-        private static bool _requestFromLoyalty;
-        private static List<Guid> _giftedOrderItemsIds;
+        private bool _requestFromLoyalty;
+        private List<Guid> _giftedOrderItemsIds;
 
         public ItemConverter(IOrder order, bool requestFromLoyalty = false)
         {
@@ -27,8 +26,7 @@ namespace PluginInstance.Methods.SetOrderLogic
             _requestFromLoyalty = requestFromLoyalty;
             if (requestFromLoyalty)
             {
-                // Only set for loyalty requests; a non-loyalty instance leaves the list from an
-                // earlier one, and it is read only when the flag is true.
+                // Only set for loyalty requests; it is read only when the flag is true.
                 _giftedOrderItemsIds = LoyaltyHelper.GetGiftedOrderItemsIds(order);
             }
             ResultList.AddRange(IikoProductToItem(order.Items
@@ -42,7 +40,7 @@ namespace PluginInstance.Methods.SetOrderLogic
                 .ToList()));
         }
 
-        private static List<SetOrderDTO.Item> IikoModifierToItem(List<IOrderModifierItem> modifiers)
+        private List<SetOrderDTO.Item> IikoModifierToItem(List<IOrderModifierItem> modifiers)
         {
             var resultModifiers = new List<SetOrderDTO.Item>();
 
@@ -65,7 +63,7 @@ namespace PluginInstance.Methods.SetOrderLogic
             return resultModifiers;
         }
 
-        private static List<SetOrderDTO.Item> IikoProductToItem(List<IOrderProductItem> items)
+        private List<SetOrderDTO.Item> IikoProductToItem(List<IOrderProductItem> items)
         {
             var resultItems = new List<SetOrderDTO.Item>();
 
@@ -96,7 +94,7 @@ namespace PluginInstance.Methods.SetOrderLogic
             return resultItems;
         }
             
-        private static List<SetOrderDTO.Item> IikoCompoundProductToItem(List<IOrderCompoundItem> compounds)
+        private List<SetOrderDTO.Item> IikoCompoundProductToItem(List<IOrderCompoundItem> compounds)
         {
             var resultItems = new List<SetOrderDTO.Item>();
 
