@@ -68,8 +68,6 @@ namespace PluginInstance
         {
             try
             {
-                WebSocket.Connect();
-
                 WebSocket.OnMessage += (sender, e) =>
                 {
                     // Each incoming message is processed with a new GUID as the second argument to
@@ -115,6 +113,8 @@ namespace PluginInstance
                 {
                     PluginContext.Log.Error($"WebSocket error {e.Message}");
                 };
+
+                WebSocket.Connect();
 
                 if (WebSocket.IsAlive)
                     PluginContext.Log.Info("Connection successed");
