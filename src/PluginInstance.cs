@@ -450,12 +450,12 @@ public class PluginInstance : IPluginInstance, IDisposable
 
         foreach (var prepay in order.Payments.Where(p => p.IsPrepay))
         {
-            // A prepay counts as changed when the cached order had no payments or any cached
-            // prepay differs in id, in sum for the same id, or in status.
+            // A prepay counts as changed when the cached order had no payments or no cached
+            // prepay has its id with the same sum and status.
             if (cacheOrder.Payments.Count == 0 ||
-                cacheOrder.Payments.Where(p => p.IsPrepay).Any(p => p.Id != prepay.Id ||
-                                                                    p.Id == prepay.Id && p.Sum != prepay.Sum ||
-                                                                    p.Status != prepay.Status))
+                !cacheOrder.Payments.Where(p => p.IsPrepay).Any(p => p.Id == prepay.Id &&
+                                                                     p.Sum == prepay.Sum &&
+                                                                     p.Status == prepay.Status))
             {
                 var reserve = TryGetReserveByOrderId(order.Id);
                 if (reserve == null)
