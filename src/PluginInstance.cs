@@ -253,6 +253,7 @@ public class PluginInstance : IPluginInstance, IDisposable
         }
         catch (Exception exception)
         {
+            IsInitialized = false;
             PluginContext.Log.Error("Got " + exception.GetType().Name + " in plugin ctor", exception);
         }
     }
