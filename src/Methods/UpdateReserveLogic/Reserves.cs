@@ -87,13 +87,12 @@ namespace PluginInstance.Methods.UpdateReserveLogic
 
                 if (handledReserveation.Order != null)
                 {
-                    // A missing cache entry returns an empty list, so prepayments are only
-                    // reported once Update has cached this reserve at least once; the first Update
-                    // for a new reserve sends no deposits.
+                    // A missing cache entry counts as an empty one, so the first Update for a new
+                    // reserve reports its prepayments as added.
                     ReservesObjectCache.TryGetById(handledReserveation.Id, out var reserveFromCache);
                     if (reserveFromCache == null)
                     {
-                        return new List<Deposits>();
+                        reserveFromCache = new ReserveObj();
                     }
                     deposits = reserveFromCache.Deposits ?? new List<Deposits>();
 
