@@ -498,7 +498,7 @@ namespace PluginInstance.RpcMethods
                     newTime = DateTime.Now.AddMinutes(3);
                     if (oldTime.AddMinutes(reserveObj.Duration) > DateTime.Now)
                     {
-                        reserveObj.Duration = Convert.ToInt32(Math.Round(newTime.TimeOfDay.TotalMinutes + reserveObj.Duration - newTime.TimeOfDay.TotalMinutes));
+                        reserveObj.Duration = Convert.ToInt32(Math.Round((oldTime - newTime).TotalMinutes + reserveObj.Duration));
                         reserveObj.Duration = reserveObj.Duration < 15 ? 15 : reserveObj.Duration;
                     }
                 }

@@ -22,7 +22,7 @@ namespace PluginInstance.Tests
 
         [Theory]
         [InlineData(60, 10, false, 10)]
-        [InlineData(-30, 60, true, 60)]
+        [InlineData(-30, 60, true, 27)]
         [InlineData(-5, 10, true, 15)]
         [InlineData(-120, 10, true, 10)]
         public void UpdateReserve_MovesPastStartAndFloorsRunningDuration(int minutes, int duration, bool moved, int expectedDuration)
