@@ -190,6 +190,21 @@ namespace PluginInstance.Tests
             Assert.Equal(new[] { 12, 13 }, Front.FindReserve(banquet.Id).Order.Tables.Select(t => t.Number).OrderBy(n => n));
         }
 
+        [Fact]
+        public void ReserveUpdates_DishDeletedByTheServiceIsSentAsDeleted()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 13 in=2200 burger salad");
+            var salad = banquet.Order.Items.Last().Id;
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, 120, "other", TableId(Front, 13));
+            update["dishes"] = new JArray(Dish(Salad, 1, "Delete", salad));
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+
+            _fixture.Run("reserve change " + banquet.Id + " comment=after");
+
+            Assert.Contains(salad + " Delete", Marks(Sent(_fixture, banquet.Id)["dishes"], "itemId"));
+        }
+
         private IReserve NewFrontReserve(string command)
         {
             _fixture.Run(command);

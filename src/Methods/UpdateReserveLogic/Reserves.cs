@@ -199,7 +199,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 List<Dish> dishesDeleted = dishes
                     .Where(d => d.Action != Actions.Delete &&
                         !handledReserveation.Order.Items
-                            .Any(i => i.Id == d.ItemId))
+                            .Any(i => i.Id == d.ItemId && !i.Deleted))
                         ?.ToList() ?? new List<Dish>();
                 (dishes
                     .Where(d => dishesDeleted
@@ -207,7 +207,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                     ?.ToList() ?? new List<Dish>())
                     .ForEach(a => a.Action = Actions.Delete);
 
-                foreach (var item in handledReserveation.Order.Items)
+                foreach (var item in handledReserveation.Order.Items.Where(i => !i.Deleted))
                 {
                     List<Modifier> modifiers = new List<Modifier>();
 
