@@ -205,6 +205,19 @@ namespace PluginInstance.Tests
             Assert.Contains(salad + " Delete", Marks(Sent(_fixture, banquet.Id)["dishes"], "itemId"));
         }
 
+        [Fact]
+        public void ReserveUpdates_GuestWithoutPhoneIsSent()
+        {
+            var guest = NewGuest();
+            guest["phones"] = new JArray();
+            var id = (Guid)Call(_fixture, "UpdateReserve", ReserveParams(null, DateTime.Now.AddMinutes(2300), 60, "other", TableId(Front, 4), guest))["result"]["guid"];
+            _fixture.Idle();
+
+            _fixture.Run("reserve change " + id + " comment=nophone");
+
+            Assert.Equal("nophone", (string)Sent(_fixture, id)["comment"]);
+        }
+
         private IReserve NewFrontReserve(string command)
         {
             _fixture.Run(command);

@@ -35,8 +35,10 @@ namespace PluginInstance.Methods.UpdateReserveLogic
 
             Guest Guest = Reserves.GetGuestInfo(handledReserveation);
             // A placeholder phone number is sent as null so the service does not store it.
-            // Phones[0] throws when the guest has no phones.
-            Guest.Phones[0] = Guest.Phones[0] == "+70000000000" ? null : Guest.Phones[0];
+            if (Guest.Phones.Count > 0)
+            {
+                Guest.Phones[0] = Guest.Phones[0] == "+70000000000" ? null : Guest.Phones[0];
+            }
 
             List<Dish> Dishes = DishesHandler(handledReserveation);
 
