@@ -481,7 +481,7 @@ namespace PluginInstance.RpcMethods
                 IEditSession editSession = PluginContext.Operations.CreateEditSession();
                 ICredentials credentials = PluginContext.Operations.AuthenticateByPin(PluginInstance.ConfigService.ReserveServicePin.Value);
                 // excessive comment shortening
-                reserveObj.Comment = reserveObj.Comment.Length > 250 ? reserveObj.Comment.Substring(0, 250) : reserveObj.Comment;
+                reserveObj.Comment = reserveObj.Comment?.Length > 250 ? reserveObj.Comment.Substring(0, 250) : reserveObj.Comment;
 
                 IReserve reserve;
                 var tableObjsList = new List<ITable>();
@@ -498,7 +498,7 @@ namespace PluginInstance.RpcMethods
                     newTime = DateTime.Now.AddMinutes(3);
                     if (oldTime.AddMinutes(reserveObj.Duration) > DateTime.Now)
                     {
-                        reserveObj.Duration = Convert.ToInt32(Math.Round(newTime.TimeOfDay.TotalMinutes + reserveObj.Duration - newTime.TimeOfDay.TotalMinutes));
+                        reserveObj.Duration = Convert.ToInt32(Math.Round((oldTime - newTime).TotalMinutes + reserveObj.Duration));
                         reserveObj.Duration = reserveObj.Duration < 15 ? 15 : reserveObj.Duration;
                     }
                 }
@@ -607,7 +607,7 @@ namespace PluginInstance.RpcMethods
                         editSession.ChangeReserveComment(reserveObj.Comment, reserve);
                         editSession.ChangeReserveEstimatedStartTime(newTime, reserve);
                         editSession.ChangeReserveGuestsCount(reserveObj.GuestCount, reserve);
-                        editSession.ChangeReserveReminder(bool.Parse(reserveObj.IsRemind.Value.ToString()), reserve);
+                        editSession.ChangeReserveReminder(reserveObj.IsRemind ?? false, reserve);
 
                         if (reserve.Status == ReserveStatus.New)
                         {
@@ -624,7 +624,7 @@ namespace PluginInstance.RpcMethods
                                 bool res = orderMod.Tables.Any(t => t.Id == tabl.Id);
                                 if (res == true)
                                 {
-                                    break;
+                                    continue;
                                 }
                                 existsTablix = true;
                             }
@@ -701,14 +701,15 @@ namespace PluginInstance.RpcMethods
                             reserve = PluginContext.Operations.GetReserveById(reserve.Id);
                             IPaymentType prePaymentTypeFromDordevio = GetPaymentType(prePaymentFromDordevio.PaymentTypeId);
 
-                            if (reserve.Order.Payments.Any((IPaymentItem p) => p.Type.Id == prePaymentTypeFromDordevio.Id) && depositsFromCache.Any(r => r.DordevioItemId.HasValue && r.DordevioItemId == prePaymentFromDordevio.DordevioItemId))
-                            {
-                                continue;
-                            }
-
                             if (prePaymentTypeFromDordevio == null)
                             {
                                 PluginContext.Log.Error(string.Format("Can't find payment type by id {0} in iiko!", prePaymentFromDordevio.PaymentTypeId));
+                                continue;
+                            }
+
+                            if (reserve.Order.Payments.Any((IPaymentItem p) => p.Type.Id == prePaymentTypeFromDordevio.Id) && depositsFromCache.Any(r => r.DordevioItemId.HasValue && r.DordevioItemId == prePaymentFromDordevio.DordevioItemId))
+                            {
+                                continue;
                             }
 
                             var orderPrePaymentItem = something1.AddExternalPaymentItem(prePaymentFromDordevio.Sum, true, null, null, prePaymentTypeFromDordevio, reserve.Order);
@@ -781,7 +782,7 @@ namespace PluginInstance.RpcMethods
                             if (product1.Scale != null)
                             {
                                 var scales = PluginContext.Operations.GetProductScaleSizes(product1.Scale);
-                                scale = (scales != null && scales.Count > 1) ? scales[0] : null;
+                                scale = (scales != null && scales.Count > 0) ? scales[0] : null;
                             }
                             var productItemStub = session.AddOrderProductItem(dishFromDordevio.Count, product1, reserve.Order, reserve.Order.Guests.First(), scale);
                             if (!String.IsNullOrEmpty(dishFromDordevio.Comment))
@@ -797,7 +798,7 @@ namespace PluginInstance.RpcMethods
                             Dish dishFromCache = dishesFromCache.FirstOrDefault(d => d.ItemId == dishFromDordevio.ItemId);
                             var orderCookingItemStub = reserve.Order.Items.FirstOrDefault(i => i.Id == dishFromDordevio.ItemId) as IOrderCookingItemStub;
 
-                            if (orderCookingItemStub == null)
+                            if (orderCookingItemStub == null || dishFromCache == null)
                             {
                                 continue;
                             }
@@ -931,6 +932,10 @@ namespace PluginInstance.RpcMethods
                         throw new JsonRpcException(500, "Create Banquet Order Exception. " + error);
                     }
                     Guid modifierId = Guid.Parse(modifier.ModifierId.ToString());
+                    if (simpleModifiers != null && simpleModifiers.Any(x => x.Product.Id == modifierId))
+                    {
+                        continue;
+                    }
                     IProduct productModifier = PluginContext.Operations.TryGetProductById(modifierId);
                     if (productModifier == null)
                     {

@@ -22,7 +22,7 @@ namespace PluginInstance.Tests
 
         [Theory]
         [InlineData(60, 10, false, 10)]
-        [InlineData(-30, 60, true, 60)]
+        [InlineData(-30, 60, true, 27)]
         [InlineData(-5, 10, true, 15)]
         [InlineData(-120, 10, true, 10)]
         public void UpdateReserve_MovesPastStartAndFloorsRunningDuration(int minutes, int duration, bool moved, int expectedDuration)
@@ -59,6 +59,22 @@ namespace PluginInstance.Tests
             Assert.Equal(reason, reserve.CancelReason);
             Assert.Equal(string.Empty, reserve.Comment);
             Assert.Equal(TimeSpan.FromMinutes(60), reserve.Duration);
+        }
+
+        [Theory]
+        [InlineData("comment")]
+        [InlineData("isRemind")]
+        public void UpdateReserve_WithoutCommentOrRemindUpdatesTheReserve(string left)
+        {
+            var id = NewReserve(_fixture, 800, 60, TableId(Front, 2));
+            var parameters = ReserveParams(id, DateTime.Now.AddMinutes(800), 45, "other", TableId(Front, 2));
+            parameters.Remove(left);
+
+            var reply = Call(_fixture, "UpdateReserve", parameters);
+            _fixture.Idle();
+
+            Assert.Equal(id, (Guid)reply["result"]["guid"]);
+            Assert.Equal(TimeSpan.FromMinutes(45), Front.FindReserve(id).Duration);
         }
 
         [Fact]
@@ -129,6 +145,77 @@ namespace PluginInstance.Tests
             sent = Sent(_fixture, banquet.Id);
             Assert.Equal(new[] { burger + " Update", ghostDish + " Delete" }.OrderBy(m => m), Marks(sent["dishes"], "itemId").OrderBy(m => m));
             Assert.Equal(new[] { prepay + " Update", ghostDeposit + " Delete" }.OrderBy(m => m), Marks(sent["deposits"], "guid").OrderBy(m => m));
+        }
+
+        [Fact]
+        public void UpdateReserve_LeavesOutADepositOfAnUnknownPaymentType()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 12 in=2100 burger");
+            _fixture.Run("order pay " + banquet.Order.Number + " Cash 200 prepay");
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, 100, "other", TableId(Front, 12));
+            update["deposits"] = new JArray(new JObject { ["paymentTypeId"] = Guid.NewGuid(), ["sum"] = 50, ["action"] = "Add" });
+
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+
+            var reserve = Front.FindReserve(banquet.Id);
+            Assert.Equal(TimeSpan.FromMinutes(100), reserve.Duration);
+            Assert.Equal(200, Assert.Single(reserve.Order.Payments).Sum);
+        }
+
+        [Fact]
+        public void UpdateReserve_UpdateOfADishAddedInTheFrontDoesNotFail()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 13 in=2000 burger");
+            _fixture.Run("order add " + banquet.Order.Number + " salad");
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, 90, "other", TableId(Front, 13));
+            update["dishes"] = new JArray(Dish(Salad, 2, "Update", Front.FindReserve(banquet.Id).Order.Items.Last().Id));
+
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+
+            Assert.Equal(TimeSpan.FromMinutes(90), Front.FindReserve(banquet.Id).Duration);
+        }
+
+        [Fact]
+        public void UpdateReserve_AddedTableReachesTheOrder()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 12 in=1900 burger");
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, 120, "other", TableId(Front, 12));
+            ((JArray)update["tablesGUIDs"]).Add(TableId(Front, 13).ToString());
+
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+
+            Assert.Equal(new[] { 12, 13 }, Front.FindReserve(banquet.Id).Order.Tables.Select(t => t.Number).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void ReserveUpdates_DishDeletedByTheServiceIsSentAsDeleted()
+        {
+            var banquet = NewFrontReserve("banquet new Ivan 13 in=2200 burger salad");
+            var salad = banquet.Order.Items.Last().Id;
+            var update = ReserveParams(banquet.Id, banquet.EstimatedStartTime, 120, "other", TableId(Front, 13));
+            update["dishes"] = new JArray(Dish(Salad, 1, "Delete", salad));
+            Assert.NotNull(Call(_fixture, "UpdateReserve", update)["result"]);
+            _fixture.Idle();
+
+            _fixture.Run("reserve change " + banquet.Id + " comment=after");
+
+            Assert.Contains(salad + " Delete", Marks(Sent(_fixture, banquet.Id)["dishes"], "itemId"));
+        }
+
+        [Fact]
+        public void ReserveUpdates_GuestWithoutPhoneIsSent()
+        {
+            var guest = NewGuest();
+            guest["phones"] = new JArray();
+            var id = (Guid)Call(_fixture, "UpdateReserve", ReserveParams(null, DateTime.Now.AddMinutes(2300), 60, "other", TableId(Front, 4), guest))["result"]["guid"];
+            _fixture.Idle();
+
+            _fixture.Run("reserve change " + id + " comment=nophone");
+
+            Assert.Equal("nophone", (string)Sent(_fixture, id)["comment"]);
         }
 
         private IReserve NewFrontReserve(string command)

@@ -35,8 +35,10 @@ namespace PluginInstance.Methods.UpdateReserveLogic
 
             Guest Guest = Reserves.GetGuestInfo(handledReserveation);
             // A placeholder phone number is sent as null so the service does not store it.
-            // Phones[0] throws when the guest has no phones.
-            Guest.Phones[0] = Guest.Phones[0] == "+70000000000" ? null : Guest.Phones[0];
+            if (Guest.Phones.Count > 0)
+            {
+                Guest.Phones[0] = Guest.Phones[0] == "+70000000000" ? null : Guest.Phones[0];
+            }
 
             List<Dish> Dishes = DishesHandler(handledReserveation);
 
@@ -55,7 +57,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 Type = isBanquetOrder == true ? "banquet" : "reserve",
                 GuestCount = handledReserveation.GuestsCount,
                 Status = status,
-                Comment = handledReserveation.Comment.Length > 250 ? handledReserveation.Comment.Substring(0, 250) : handledReserveation.Comment,
+                Comment = handledReserveation.Comment?.Length > 250 ? handledReserveation.Comment.Substring(0, 250) : handledReserveation.Comment,
                 TablesIds = tablesId,
                 IsRemind = handledReserveation.ShouldRemind,
                 CancelReason = "",
@@ -87,13 +89,12 @@ namespace PluginInstance.Methods.UpdateReserveLogic
 
                 if (handledReserveation.Order != null)
                 {
-                    // A missing cache entry returns an empty list, so prepayments are only
-                    // reported once Update has cached this reserve at least once; the first Update
-                    // for a new reserve sends no deposits.
+                    // A missing cache entry counts as an empty one, so the first Update for a new
+                    // reserve reports its prepayments as added.
                     ReservesObjectCache.TryGetById(handledReserveation.Id, out var reserveFromCache);
                     if (reserveFromCache == null)
                     {
-                        return new List<Deposits>();
+                        reserveFromCache = new ReserveObj();
                     }
                     deposits = reserveFromCache.Deposits ?? new List<Deposits>();
 
@@ -181,7 +182,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 return new List<Dish>();
             }
 
-            if (handledReserveation.Order != null && handledReserveation.Order.Items.Count > 0)
+            if (handledReserveation.Order != null)
             {
                 // A placeholder cache entry is created so dish changes can be tracked before the
                 // first full report; Update overwrites it with the complete object afterwards.
@@ -200,7 +201,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 List<Dish> dishesDeleted = dishes
                     .Where(d => d.Action != Actions.Delete &&
                         !handledReserveation.Order.Items
-                            .Any(i => i.Id == d.ItemId))
+                            .Any(i => i.Id == d.ItemId && !i.Deleted))
                         ?.ToList() ?? new List<Dish>();
                 (dishes
                     .Where(d => dishesDeleted
@@ -208,7 +209,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                     ?.ToList() ?? new List<Dish>())
                     .ForEach(a => a.Action = Actions.Delete);
 
-                foreach (var item in handledReserveation.Order.Items)
+                foreach (var item in handledReserveation.Order.Items.Where(i => !i.Deleted))
                 {
                     List<Modifier> modifiers = new List<Modifier>();
 
@@ -295,8 +296,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 return dishes;
             }
 
-            // An order with no items returns an empty list and the cache is not touched, so
-            // earlier cached dishes are not reported as deleted here.
+            // A reserve without an order returns an empty list and the cache is not touched.
             return new List<Dish>();
         }
 
