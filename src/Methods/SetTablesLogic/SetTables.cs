@@ -27,28 +27,26 @@ namespace PluginInstance.Methods.SetTablesLogic
         {
             string method = "SetTables";
 
-            List<TablesToSend> сollapsedObjects = new List<TablesToSend>();
+            List<TablesToSend> collapsedObjects = new List<TablesToSend>();
 
-            foreach (var item in PluginContext.Operations.GetRestaurantSections())
+            foreach (var section in PluginContext.Operations.GetRestaurantSections())
             {
-                foreach (var item1 in item.Tables)
+                foreach (var table in section.Tables)
                 {
                     // The table number is sent as the display name, so two tables with the same
                     // number in different halls are told apart only by hall id.
-                    string strName = item1.Number.ToString();
+                    string strName = table.Number.ToString();
 
-                    сollapsedObjects.Add(new TablesToSend
+                    collapsedObjects.Add(new TablesToSend
                     {
-                        TableId = item1.Id.ToString(),
+                        TableId = table.Id.ToString(),
                         Name = strName,
-                        HallId = item.Id.ToString()
+                        HallId = section.Id.ToString()
                     });
                 }
             }
 
-            var sendObject = сollapsedObjects.ToArray();
-
-            RpcRequestConstructor<TablesToSend[]> request = new RpcRequestConstructor<TablesToSend[]>(method, sendObject);
+            RpcRequestConstructor<TablesToSend[]> request = new RpcRequestConstructor<TablesToSend[]>(method, collapsedObjects.ToArray());
             PluginContext.Log.Info("\n ************************************** \n IIKO => dordevio " + method + ": \n " + request.ReadyJson + " \n ************************************** \n ");
 
             // Sent without waiting for a reply; whether it was delivered is not checked here.
