@@ -209,13 +209,10 @@ namespace PluginInstance.RpcMethods
         [JsonRpcMethod]
         public object GetCurrentTime()
         {
-            string nowDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzzz");
-
-            var newObject = new
+            return new
             {
-                CurrentTime = nowDate
+                CurrentTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzzz")
             };
-            return newObject;
         }
         #endregion
 
@@ -398,9 +395,9 @@ namespace PluginInstance.RpcMethods
                     }
                 }
 
-                IReadOnlyList<IOrder> busyTables = PluginContext.Operations.GetOrders(false, false).Where(o => o.Status == OrderStatus.New || o.Status == OrderStatus.Bill).ToList();
+                IReadOnlyList<IOrder> busyOrders = PluginContext.Operations.GetOrders(false, false).Where(o => o.Status == OrderStatus.New || o.Status == OrderStatus.Bill).ToList();
                 List<ITable> busyTablesFromList = new List<ITable>();
-                foreach (IOrder order in busyTables)
+                foreach (IOrder order in busyOrders)
                 {
                     busyTablesFromList.AddRange(order.Tables);
                 }
@@ -618,17 +615,16 @@ namespace PluginInstance.RpcMethods
                         {
                             var orderMod = reserve.Order;
                             editSession.ChangeEstimatedOrderGuestsCount(reserveObj.GuestCount, orderMod);
-                            bool existsTablix = false;
-                            foreach (var tabl in tableObjsList)
+                            bool hasTableNotInOrder = false;
+                            foreach (var table in tableObjsList)
                             {
-                                bool res = orderMod.Tables.Any(t => t.Id == tabl.Id);
-                                if (res == true)
+                                if (orderMod.Tables.Any(t => t.Id == table.Id))
                                 {
                                     continue;
                                 }
-                                existsTablix = true;
+                                hasTableNotInOrder = true;
                             }
-                            if (existsTablix == true && reserve.Status == ReserveStatus.New)
+                            if (hasTableNotInOrder && reserve.Status == ReserveStatus.New)
                             {
                                 editSession.ChangeOrderTables(orderMod, tableObjsList);
                             }
@@ -662,9 +658,7 @@ namespace PluginInstance.RpcMethods
 
         private IPaymentType GetPaymentType(Guid paymentTypeId)
         {
-            var paymentType = PluginContext.Operations.TryGetPaymentTypeById(paymentTypeId);
-
-            return paymentType;
+            return PluginContext.Operations.TryGetPaymentTypeById(paymentTypeId);
         }
 
         private void DepositsHandler(IReserve reserve, ReserveObj reserveFromCache, ReserveObj reserveFromDordevio, ICredentials credentials)
@@ -682,7 +676,7 @@ namespace PluginInstance.RpcMethods
                 {
                     reserve = PluginContext.Operations.GetReserveById(reserve.Id);
 
-                    IEditSession something1 = PluginContext.Operations.CreateEditSession();
+                    IEditSession editSession = PluginContext.Operations.CreateEditSession();
 
                     switch (prePaymentFromDordevio.Action)
                     {
@@ -690,12 +684,12 @@ namespace PluginInstance.RpcMethods
 
                             if (reserve.Order == null)
                             {
-                                IEditSession editSession1 = PluginContext.Operations.CreateEditSession();
-                                INewOrderStub orderStub1 = editSession1.CreateOrder(reserve.Tables, null, false);
-                                editSession1.AddOrderGuest(reserve.Client.Name, orderStub1);
-                                editSession1.BindReserveToOrder(reserve, orderStub1);
-                                editSession1.ChangeEstimatedOrderGuestsCount(reserve.GuestsCount, orderStub1);
-                                PluginContext.Operations.SubmitChanges(editSession1, credentials);
+                                IEditSession orderEditSession = PluginContext.Operations.CreateEditSession();
+                                INewOrderStub orderStub = orderEditSession.CreateOrder(reserve.Tables, null, false);
+                                orderEditSession.AddOrderGuest(reserve.Client.Name, orderStub);
+                                orderEditSession.BindReserveToOrder(reserve, orderStub);
+                                orderEditSession.ChangeEstimatedOrderGuestsCount(reserve.GuestsCount, orderStub);
+                                PluginContext.Operations.SubmitChanges(orderEditSession, credentials);
                             }
 
                             reserve = PluginContext.Operations.GetReserveById(reserve.Id);
@@ -712,11 +706,11 @@ namespace PluginInstance.RpcMethods
                                 continue;
                             }
 
-                            var orderPrePaymentItem = something1.AddExternalPaymentItem(prePaymentFromDordevio.Sum, true, null, null, prePaymentTypeFromDordevio, reserve.Order);
+                            var orderPrePaymentItem = editSession.AddExternalPaymentItem(prePaymentFromDordevio.Sum, true, null, null, prePaymentTypeFromDordevio, reserve.Order);
 
-                            if (something1.HasChanges)
+                            if (editSession.HasChanges)
                             {
-                                var process = PluginContext.Operations.SubmitChanges(something1, credentials);
+                                var process = PluginContext.Operations.SubmitChanges(editSession, credentials);
                                 var orderItem = process.Get(orderPrePaymentItem);
                                 prePaymentFromDordevio.ItemId = orderItem.Id;
 
@@ -776,20 +770,20 @@ namespace PluginInstance.RpcMethods
                     switch (dishFromDordevio.Action)
                     {
                         case Actions.Add:
-                            IProduct product1 = PluginContext.Operations.GetProductById(dishFromDordevio.DishId);
+                            IProduct product = PluginContext.Operations.GetProductById(dishFromDordevio.DishId);
 
                             IProductSize scale = null;
-                            if (product1.Scale != null)
+                            if (product.Scale != null)
                             {
-                                var scales = PluginContext.Operations.GetProductScaleSizes(product1.Scale);
+                                var scales = PluginContext.Operations.GetProductScaleSizes(product.Scale);
                                 scale = (scales != null && scales.Count > 0) ? scales[0] : null;
                             }
-                            var productItemStub = session.AddOrderProductItem(dishFromDordevio.Count, product1, reserve.Order, reserve.Order.Guests.First(), scale);
+                            var productItemStub = session.AddOrderProductItem(dishFromDordevio.Count, product, reserve.Order, reserve.Order.Guests.First(), scale);
                             if (!String.IsNullOrEmpty(dishFromDordevio.Comment))
                             {
                                 session.ChangeOrderItemComment(dishFromDordevio.Comment, reserve.Order, productItemStub);
                             }
-                            FillOrderItemModifiers(dishFromDordevio.Modifiers, product1, session, reserve.Order, productItemStub);
+                            FillOrderItemModifiers(dishFromDordevio.Modifiers, product, session, reserve.Order, productItemStub);
                             var addedProductItem = PluginContext.Operations.SubmitChanges(session, credentials).Get(productItemStub);
                             dishFromDordevio.ItemId = addedProductItem.Id;
                             continue;
@@ -803,30 +797,30 @@ namespace PluginInstance.RpcMethods
                                 continue;
                             }
 
-                            bool flag = false;
+                            bool hasChanges = false;
                             if (dishesFromCache != null && dishFromDordevio.Comment != dishFromCache.Comment)
                             {
                                 session.ChangeOrderItemComment(dishFromDordevio.Comment, reserve.Order, orderCookingItemStub);
-                                flag = true;
+                                hasChanges = true;
                             }
                             if (dishesFromCache != null && dishFromDordevio.Count != dishFromCache.Count)
                             {
                                 session.ChangeOrderCookingItemAmount(dishFromDordevio.Count, orderCookingItemStub, reserve.Order);
-                                flag = true;
+                                hasChanges = true;
                             }
                             if (dishFromDordevio.Modifiers.Count > 0)
                             {
                                 var orderProductItem = reserve.Order.Items.FirstOrDefault(i => i.Id == dishFromDordevio.ItemId) as IOrderProductItem;
                                 foreach (var modifier in dishFromDordevio.Modifiers)
                                 {
-                                    var modifierFromCach = dishFromCache.Modifiers.FirstOrDefault(m => m.ModifierId == modifier.ModifierId);
-                                    if (modifierFromCach == null || modifier.Count != modifierFromCach.Count)
+                                    var modifierFromCache = dishFromCache.Modifiers.FirstOrDefault(m => m.ModifierId == modifier.ModifierId);
+                                    if (modifierFromCache == null || modifier.Count != modifierFromCache.Count)
                                     {
-                                        if (modifierFromCach != null && modifierFromCach.Count != modifier.Count)
+                                        if (modifierFromCache != null && modifierFromCache.Count != modifier.Count)
                                         {
                                             IOrderModifierItem orderModifiersForChangeCount = orderProductItem.AssignedModifiers.FirstOrDefault(m => m.Product.Id == modifier.ModifierId);
                                             session.ChangeOrderModifierItemAmount(modifier.Count, reserve.Order, orderProductItem, orderModifiersForChangeCount);
-                                            flag = true;
+                                            hasChanges = true;
                                         }
                                         else
                                         {
@@ -836,7 +830,7 @@ namespace PluginInstance.RpcMethods
                                             var isGroupModifier = orderProductItem.AvailableGroupModifiers.Any(g => g.Items.Any(i => i.Product.Id == modifierToUpdate.Id));
                                             modifierGroupToUpdate = (!isSimpleModifier && isGroupModifier) ? modifierToUpdate.TryGetParent() : null;
                                             session.AddOrderModifierItem(modifier.Count, modifierToUpdate, modifierGroupToUpdate, reserve.Order, orderProductItem);
-                                            flag = true;
+                                            hasChanges = true;
                                         }
                                     }
                                 }
@@ -848,15 +842,15 @@ namespace PluginInstance.RpcMethods
                                         if (orderModifiersForDelete != null)
                                         {
                                             session.DeleteOrderModifierItem(reserve.Order, orderProductItem, orderModifiersForDelete);
-                                            flag = true;
+                                            hasChanges = true;
                                         }
                                     }
                                 }
                             }
 
-                            if (flag)
+                            if (hasChanges)
                             {
-                                var process1 = PluginContext.Operations.SubmitChanges(session, credentials);
+                                PluginContext.Operations.SubmitChanges(session, credentials);
                             }
 
                             continue;
@@ -874,7 +868,7 @@ namespace PluginInstance.RpcMethods
                             }
 
                             session.DeleteOrderItem(reserve.Order, orderItem);
-                            var process = PluginContext.Operations.SubmitChanges(session, credentials);
+                            PluginContext.Operations.SubmitChanges(session, credentials);
                             continue;
                     }
 
@@ -900,8 +894,8 @@ namespace PluginInstance.RpcMethods
                 foreach (var modifier in modifiers)
                 {
                     Guid modifGuid = Guid.Parse(modifier.ModifierId.ToString());
-                    var isSimpleModifier = groupModifiers.Any(x => x.Items.Any(y => y.Product.Id == modifGuid));
-                    if (isSimpleModifier)
+                    var isGroupModifier = groupModifiers.Any(x => x.Items.Any(y => y.Product.Id == modifGuid));
+                    if (isGroupModifier)
                     {
                         continue;
                     }
