@@ -17,49 +17,49 @@ namespace PluginInstance.Methods.UpdateReserveLogic
 {
     internal static class Reserves
     {
-        public static void Update(IReserve handledReserveation, string reserveStatus = null, DateTime? closingTime = null)
+        public static void Update(IReserve handledReservation, string reserveStatus = null, DateTime? closingTime = null)
         {
-            var isBanquetOrder = handledReserveation.Order != null && handledReserveation.Order.IsBanquetOrder;
+            var isBanquetOrder = handledReservation.Order != null && handledReservation.Order.IsBanquetOrder;
             // Dates use "zzzz" so the local UTC offset is included, for example
             // 2024-05-01T19:30:00+03:00.
             var closingTimeString = closingTime == null ? null : ((DateTime)closingTime).ToString("yyyy-MM-ddTHH:mm:sszzzz");
-            var comingTime = handledReserveation.GuestsComingTime == null ? null : ((DateTime)handledReserveation.GuestsComingTime).ToString("yyyy-MM-ddTHH:mm:sszzzz");
+            var comingTime = handledReservation.GuestsComingTime == null ? null : ((DateTime)handledReservation.GuestsComingTime).ToString("yyyy-MM-ddTHH:mm:sszzzz");
             var status = reserveStatus ?? "other";
 
             List<string> tablesId = new List<string>();
 
-            foreach (var table in handledReserveation.Tables)
+            foreach (var table in handledReservation.Tables)
             {
                 tablesId.Add(table.Id.ToString());
             }
 
-            Guest Guest = Reserves.GetGuestInfo(handledReserveation);
+            Guest Guest = Reserves.GetGuestInfo(handledReservation);
             // A placeholder phone number is sent as null so the service does not store it.
             if (Guest.Phones.Count > 0)
             {
                 Guest.Phones[0] = Guest.Phones[0] == "+70000000000" ? null : Guest.Phones[0];
             }
 
-            List<Dish> Dishes = DishesHandler(handledReserveation);
+            List<Dish> Dishes = DishesHandler(handledReservation);
 
-            List<Deposits> Deposits = DepositsHandler(handledReserveation);
+            List<Deposits> Deposits = DepositsHandler(handledReservation);
 
             var reserveObj = new ReserveObj()
             {
-                ReserveId = handledReserveation.Id,
-                Date = handledReserveation.EstimatedStartTime.ToString("yyyy-MM-ddTHH:mm:sszzzz"),
+                ReserveId = handledReservation.Id,
+                Date = handledReservation.EstimatedStartTime.ToString("yyyy-MM-ddTHH:mm:sszzzz"),
                 RegisterTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzzz"),
                 ComingTime = comingTime,
                 ClosingTime = closingTimeString,
                 Guest = Guest,
-                Duration = (int)handledReserveation.Duration.TotalMinutes,
+                Duration = (int)handledReservation.Duration.TotalMinutes,
                 Number = "1",
                 Type = isBanquetOrder == true ? "banquet" : "reserve",
-                GuestCount = handledReserveation.GuestsCount,
+                GuestCount = handledReservation.GuestsCount,
                 Status = status,
-                Comment = handledReserveation.Comment?.Length > 250 ? handledReserveation.Comment.Substring(0, 250) : handledReserveation.Comment,
+                Comment = handledReservation.Comment?.Length > 250 ? handledReservation.Comment.Substring(0, 250) : handledReservation.Comment,
                 TablesIds = tablesId,
-                IsRemind = handledReserveation.ShouldRemind,
+                IsRemind = handledReservation.ShouldRemind,
                 CancelReason = "",
                 Dishes = Dishes,
                 Deposits = Deposits,
@@ -67,7 +67,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
             };
             // The object is cached before sending, so the next update compares against what was
             // built now even if the send fails.
-            ReservesObjectCache.AddOrUpdate(handledReserveation.Id, reserveObj);
+            ReservesObjectCache.AddOrUpdate(handledReservation.Id, reserveObj);
 
             var request = new RpcRequestConstructor<ReserveObj>("UpdateReserve", reserveObj);
             PluginContext.Log.Info("\n ************************************** \n" +
@@ -79,19 +79,19 @@ namespace PluginInstance.Methods.UpdateReserveLogic
         /// <summary>
         /// Метод для обработки предоплат бронирования
         /// </summary>
-        /// <param name="handledReserveation"></param>
-        private static List<Deposits> DepositsHandler(IReserve handledReserveation)
+        /// <param name="handledReservation"></param>
+        private static List<Deposits> DepositsHandler(IReserve handledReservation)
         {
             List<Deposits> deposits = new List<Deposits>();
             try
             {
-                var PrePayItems = handledReserveation.Order?.Payments?.Where(p => p.IsPrepay)?.ToList();
+                var PrePayItems = handledReservation.Order?.Payments?.Where(p => p.IsPrepay)?.ToList();
 
-                if (handledReserveation.Order != null)
+                if (handledReservation.Order != null)
                 {
                     // A missing cache entry counts as an empty one, so the first Update for a new
                     // reserve reports its prepayments as added.
-                    ReservesObjectCache.TryGetById(handledReserveation.Id, out var reserveFromCache);
+                    ReservesObjectCache.TryGetById(handledReservation.Id, out var reserveFromCache);
                     if (reserveFromCache == null)
                     {
                         reserveFromCache = new ReserveObj();
@@ -104,7 +104,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                     // возможно, предоплаты аннулированы
                     List<Deposits> prepaymentsDeleted = deposits
                         .Where(d => d.Action != Actions.Delete &&
-                            !(handledReserveation.Order.Payments?.Any(i => i.Id == d.ItemId) ?? false))
+                            !(handledReservation.Order.Payments?.Any(i => i.Id == d.ItemId) ?? false))
                         ?.ToList() ?? new List<Deposits>();
                     (deposits
                         .Where(d => prepaymentsDeleted
@@ -173,8 +173,8 @@ namespace PluginInstance.Methods.UpdateReserveLogic
         /// <summary>
         /// Метод для обработки изменения блюд
         /// </summary>
-        /// <param name="handledReserveation"></param>
-        private static List<Dish> DishesHandler(IReserve handledReserveation)
+        /// <param name="handledReservation"></param>
+        private static List<Dish> DishesHandler(IReserve handledReservation)
         {
             // With dish exchange off, an empty list is sent and the cache keeps no dish state.
             if (!CurrentPluginSettings.Reserve.EnableDishesExchange)
@@ -182,16 +182,16 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 return new List<Dish>();
             }
 
-            if (handledReserveation.Order != null)
+            if (handledReservation.Order != null)
             {
                 // A placeholder cache entry is created so dish changes can be tracked before the
                 // first full report; Update overwrites it with the complete object afterwards.
-                if (!ReservesObjectCache.Contains(handledReserveation.Id))
+                if (!ReservesObjectCache.Contains(handledReservation.Id))
                 {
-                    ReservesObjectCache.AddOrUpdate(handledReserveation.Id, new ReserveObj());
+                    ReservesObjectCache.AddOrUpdate(handledReservation.Id, new ReserveObj());
                 }
 
-                ReservesObjectCache.TryGetById(handledReserveation.Id, out var reserveFromCache);
+                ReservesObjectCache.TryGetById(handledReservation.Id, out var reserveFromCache);
                 List<Dish> dishes = reserveFromCache.Dishes ?? new List<Dish>();
 
                 // обнуление action по блюдам
@@ -200,7 +200,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                 // возможно, блюда аннулированы
                 List<Dish> dishesDeleted = dishes
                     .Where(d => d.Action != Actions.Delete &&
-                        !handledReserveation.Order.Items
+                        !handledReservation.Order.Items
                             .Any(i => i.Id == d.ItemId && !i.Deleted))
                         ?.ToList() ?? new List<Dish>();
                 (dishes
@@ -209,7 +209,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                     ?.ToList() ?? new List<Dish>())
                     .ForEach(a => a.Action = Actions.Delete);
 
-                foreach (var item in handledReserveation.Order.Items.Where(i => !i.Deleted))
+                foreach (var item in handledReservation.Order.Items.Where(i => !i.Deleted))
                 {
                     List<Modifier> modifiers = new List<Modifier>();
 
@@ -234,8 +234,8 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                     // ремарк id для бека
                     dish.DordevioItemId = !dishes.Any(d => d.ItemId == item.Id) ? null : dishes.FirstOrDefault(d => d.ItemId == item.Id)?.DordevioItemId;
 
-                    // Each item kind maps its own product id; the casts repeat the pattern
-                    // variables. Amounts are truncated to int, so 1.5 portions becomes 1.
+                    // Each item kind maps its own product id. Amounts are truncated to int, so 1.5
+                    // portions becomes 1.
                     switch (item)
                     {
                         case IOrderProductItem product:
@@ -251,10 +251,10 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                                 }
                             }
                             dish.ItemId = item.Id;
-                            dish.DishId = ((IOrderProductItem)item).Product.Id;
-                            dish.Count = (int)((IOrderProductItem)item).Amount;
+                            dish.DishId = product.Product.Id;
+                            dish.Count = (int)product.Amount;
                             dish.Modifiers = modifiers;
-                            dish.Comment = String.IsNullOrEmpty(((IOrderProductItem)item).Comment?.Comment) ? String.Empty : ((IOrderProductItem)item).Comment.Comment;
+                            dish.Comment = String.IsNullOrEmpty(product.Comment?.Comment) ? String.Empty : product.Comment.Comment;
                             // Dishes stay unique by ItemId; the last mapped version replaces the
                             // cached one.
                             if (dishes.Any(d => d.ItemId == dish.ItemId))
@@ -265,9 +265,9 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                             break;
                         case IOrderCompoundItem compoundOrderItem:
                             dish.ItemId = item.Id;
-                            dish.DishId = ((IOrderCompoundItem)item).PrimaryComponent.Product.Id;
-                            dish.Count = (int)((IOrderCompoundItem)item).Amount;
-                            dish.Comment = String.IsNullOrEmpty(((IOrderCompoundItem)item).Comment?.Comment) ? String.Empty : ((IOrderCompoundItem)item).Comment.Comment;
+                            dish.DishId = compoundOrderItem.PrimaryComponent.Product.Id;
+                            dish.Count = (int)compoundOrderItem.Amount;
+                            dish.Comment = String.IsNullOrEmpty(compoundOrderItem.Comment?.Comment) ? String.Empty : compoundOrderItem.Comment.Comment;
                             if (dishes.Any(d => d.ItemId == dish.ItemId))
                             {
                                 dishes.RemoveAll(d => d.ItemId == dish.ItemId);
@@ -278,7 +278,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                         // keeps its earlier values and a new one keeps the defaults.
                         case IOrderServiceItem serviceItem:
                             dish.ItemId = item.Id;
-                            dish.DishId = ((IOrderServiceItem)item).Service.Id;
+                            dish.DishId = serviceItem.Service.Id;
                             if (dishes.Any(d => d.ItemId == dish.ItemId))
                             {
                                 dishes.RemoveAll(d => d.ItemId == dish.ItemId);
@@ -328,12 +328,12 @@ namespace PluginInstance.Methods.UpdateReserveLogic
             }
         }
 
-        public static Guest GetGuestInfo(IReserve handledReserveation)
+        public static Guest GetGuestInfo(IReserve handledReservation)
         {
             string gender;
 
             // Any gender other than male or female, including unset, is sent as an empty string.
-            switch (handledReserveation.Client.Gender)
+            switch (handledReservation.Client.Gender)
             {
                 case Gender.Male:
                     gender = "male";
@@ -346,7 +346,7 @@ namespace PluginInstance.Methods.UpdateReserveLogic
                     break;
             }
 
-            var cardNumber = handledReserveation.Client.CardNumber;
+            var cardNumber = handledReservation.Client.CardNumber;
 
             // There is always exactly one card entry, even when the client has no card number.
             var cards = new List<Card>();
@@ -359,26 +359,26 @@ namespace PluginInstance.Methods.UpdateReserveLogic
             );
 
             var phones = new List<string>();
-            foreach (var phone in handledReserveation.Client.Phones)
+            foreach (var phone in handledReservation.Client.Phones)
             {
                 phones.Add(phone.Value);
             }
 
             var emails = new List<string>();
-            foreach (var email in handledReserveation.Client.Emails)
+            foreach (var email in handledReservation.Client.Emails)
             {
                 emails.Add(email.Value);
             }
 
             var guest = new Guest
             {
-                GuestId = handledReserveation.Client.Id,
-                Surname = handledReserveation.Client.Surname,
-                Name = handledReserveation.Client.Name,
+                GuestId = handledReservation.Client.Id,
+                Surname = handledReservation.Client.Surname,
+                Name = handledReservation.Client.Name,
                 MiddleName = "",
                 Phones = phones,
                 Emails = emails,
-                Birthday = handledReserveation.Client.BirthDate.ToString(),
+                Birthday = handledReservation.Client.BirthDate.ToString(),
                 Gender = gender,
                 Cards = cards
             };
