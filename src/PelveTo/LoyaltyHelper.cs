@@ -377,22 +377,22 @@ namespace PluginInstance.PelveTo
                 return;
             }
 
-            int? certifactesSum = moneyCertificates.Sum(c => c.Nominal);
+            int? certificatesSum = moneyCertificates.Sum(c => c.Nominal);
 
             // The delta test asks whether at least one money certificate could be dropped without
             // the rest falling below the order sum. Example: order 900, certificates 500 and 500
             // give sum 1000 and delta 100, so no certificate fits and no prompt is shown; with
             // certificates 500, 500 and 100 the sum is 1100, delta 200, and the 100 certificate
             // triggers the prompt.
-            if (certifactesSum > navigateToPaymentScreenContext.order.ResultSum)
+            if (certificatesSum > navigateToPaymentScreenContext.order.ResultSum)
             {
-                decimal? delta = certifactesSum - navigateToPaymentScreenContext.order.ResultSum;
+                decimal? delta = certificatesSum - navigateToPaymentScreenContext.order.ResultSum;
 
                 if (moneyCertificates.Any(c => delta >= c.Nominal))
                 {
                     if (navigateToPaymentScreenContext.viewManager.ShowYesNoPopup(Resource.LoyaltyHelperCertificateDialogWindowWarningTitle,
                         string.Format(Resource.LoyaltyHelperCertificateDialogWindowMessage, navigateToPaymentScreenContext.order.ResultSum,
-                        PluginInstance.RestaurantCurrency, certifactesSum, PluginInstance.RestaurantCurrency),
+                        PluginInstance.RestaurantCurrency, certificatesSum, PluginInstance.RestaurantCurrency),
                         Resource.LoyaltyHelperCertificateDialogWindowWarningButtonYes, Resource.LoyaltyHelperCertificateDialogWindowWarningButtonNo))
                     {
                         // After the user reselects certificates, the method calls itself so the
@@ -410,7 +410,7 @@ namespace PluginInstance.PelveTo
             // The payment never exceeds the order sum: excess certificate value beyond ResultSum
             // is not charged. Example: order 900 with certificates totalling 1000 gives a payment
             // of 900.
-            var paymentSum = navigateToPaymentScreenContext.order.ResultSum >= certifactesSum ? (decimal)certifactesSum : navigateToPaymentScreenContext.order.ResultSum;
+            var paymentSum = navigateToPaymentScreenContext.order.ResultSum >= certificatesSum ? (decimal)certificatesSum : navigateToPaymentScreenContext.order.ResultSum;
 
             // The order is reloaded right before the payment lookup so the payment search and the
             // following calls work on the current order state after the dialogs above.
@@ -460,7 +460,7 @@ namespace PluginInstance.PelveTo
                 codes = JsonConvert.DeserializeObject<ObservableCollection<string>>(codeData);
             }
 
-            var isSplittedOrder = order.TryGetOrderExternalDataByKey("SplittedOrder");
+            var splittedOrderId = order.TryGetOrderExternalDataByKey("SplittedOrder");
 
             ItemConverter itemConverter = new ItemConverter(order, true);
             FillDiscountsForItems(order, itemConverter.ResultList);
@@ -469,14 +469,14 @@ namespace PluginInstance.PelveTo
 
             return new MakeOrUpdateTransactionRequest(guestId,
                 new BaseOrder(order.Id, order.OpenTime, order.ResultSum, itemConverter.ResultList, codes, orderCertificates),
-                transactionId, withdrawBonuses, isSplittedOrder);
+                transactionId, withdrawBonuses, splittedOrderId);
         }
 
         public static int GetGuestIdFromOrder(IOrder order)
         {
             var guestInfo = order.TryGetOrderExternalDataByKey("GuestInfo");
-            // Returns 0 when no guest data is stored on the order.
-            return guestInfo != null ? JsonConvert.DeserializeObject<GuestRegistrationResponse>(guestInfo).Id : 0;
+            // Returns the default guest id when no guest data is stored on the order.
+            return guestInfo != null ? JsonConvert.DeserializeObject<GuestRegistrationResponse>(guestInfo).Id : LoyaltyProvider.DefaultGuestId;
         }
 
         public static OrderCertificatesInfo GetCertificatesDataFromOrder(IOrder order)
@@ -581,9 +581,9 @@ namespace PluginInstance.PelveTo
                     FillDiscountsForItems(order, itemConverter.ResultList);
                     // The current payment sum, not the newly stored amount, is sent as the
                     // withdrawn bonuses.
-                    var transactoinRequestBody = CreateTransactionRequest(order, guestInfo.Id, addedTransactionId, oldBonusSum);
+                    var transactionRequestBody = CreateTransactionRequest(order, guestInfo.Id, addedTransactionId, oldBonusSum);
 
-                    await ApiClient.Instance.PostRequestAsync<MakeOrUpdateTransactionRequest, Transaction>(transactoinRequestBody,
+                    await ApiClient.Instance.PostRequestAsync<MakeOrUpdateTransactionRequest, Transaction>(transactionRequestBody,
                         "loyalty/transaction/makeorupdate", nameof(SendUpdateTransactionIfBonusSumChangedAsync));
                 }
             }

@@ -41,7 +41,7 @@ namespace PluginInstance.PelveTo
 		/// payment right away only when transaction checking is off. When checking is on, that
 		/// payment is added later on the payment screen after the check.
 		/// </summary>
-		public static void BeforeOrderBillHandler1((IOrder order, IUser user, IOperationService operationService, IViewManager viewManager) obj)
+		public static void BeforeOrderBillWriteOffHandler((IOrder order, IUser user, IOperationService operationService, IViewManager viewManager) obj)
 		{
 			try
 			{
@@ -106,7 +106,7 @@ namespace PluginInstance.PelveTo
 				ex.Handle(delegate(Exception innerException)
 				{
 					ApiResponseException customEx;
-					if ((object)(customEx = innerException as ApiResponseException) == null)
+					if ((customEx = innerException as ApiResponseException) == null)
 					{
 						throw innerException;
 					}
@@ -114,9 +114,9 @@ namespace PluginInstance.PelveTo
 					return true;
 				});
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				PluginContext.Log.Error(string.Format("{0}[{1}] - error:\n{2}", LoyaltyProvider.Sourse, "BeforeOrderBillHandler1", ex2));
+				PluginContext.Log.Error(string.Format("{0}[{1}] - error:\n{2}", LoyaltyProvider.Sourse, "BeforeOrderBillWriteOffHandler", ex));
 			}
 		}
 
@@ -155,10 +155,10 @@ namespace PluginInstance.PelveTo
 					Transaction transaction = new Transaction(JsonConvert.DeserializeObject<Transaction>(transactionData).TransactionId, null);
 					// Blocks on .Result. Failures arrive wrapped in AggregateException and are
 					// handled below.
-					Transaction transaction2 = ApiClient.Instance.PostRequestAsync<Transaction, Transaction>(transaction, "loyalty/transaction/rollback", "OrderBillCancelled").Result;
-					if (!string.IsNullOrEmpty(transaction2.TransactionId.ToString()))
+					Transaction rolledBackTransaction = ApiClient.Instance.PostRequestAsync<Transaction, Transaction>(transaction, "loyalty/transaction/rollback", "OrderBillCancelled").Result;
+					if (!string.IsNullOrEmpty(rolledBackTransaction.TransactionId.ToString()))
 					{
-						PluginContext.Log.Info($"Return request completed successfully for transaction id {transaction2.TransactionId}!");
+						PluginContext.Log.Info($"Return request completed successfully for transaction id {rolledBackTransaction.TransactionId}!");
 					}
 				}
 			}
@@ -167,7 +167,7 @@ namespace PluginInstance.PelveTo
 				ex.Handle(delegate(Exception innerException)
 				{
 					ApiResponseException customEx;
-					if ((object)(customEx = innerException as ApiResponseException) == null)
+					if ((customEx = innerException as ApiResponseException) == null)
 					{
 						throw innerException;
 					}
@@ -175,13 +175,13 @@ namespace PluginInstance.PelveTo
 					return true;
 				});
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				PluginContext.Log.Error(string.Format("{0}[{1}] - error:\n{2}", LoyaltyProvider.Sourse, "OrderBillCancelled", ex2));
+				PluginContext.Log.Error(string.Format("{0}[{1}] - error:\n{2}", LoyaltyProvider.Sourse, "OrderBillCancelled", ex));
 			}
 		}
 
-		public static void OnNavigateToPaymentScreen1((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context) obj)
+		public static void OnNavigateToPaymentScreenCheckTransaction((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context) obj)
 		{
 			try
 			{
@@ -251,8 +251,8 @@ namespace PluginInstance.PelveTo
 							break;
 						}
 						checkTransactionRequest = new CheckTransactionRequest(transactionId.Value, LoyaltyProvider.CheckTransactionView.ConfirmationCode);
-						CheckTransactionResponse checkTransactionResponse2 = ApiClient.Instance.PostRequestAsync<CheckTransactionRequest, CheckTransactionResponse>(checkTransactionRequest, "loyalty/transaction/check", "OnNavigateToPaymentScreen").Result;
-						if (checkTransactionResponse2 != null && checkTransactionResponse2.CheckTransactionStatus == CheckTransactionStatus.Ok)
+						CheckTransactionResponse codeCheckTransactionResponse = ApiClient.Instance.PostRequestAsync<CheckTransactionRequest, CheckTransactionResponse>(checkTransactionRequest, "loyalty/transaction/check", "OnNavigateToPaymentScreen").Result;
+						if (codeCheckTransactionResponse != null && codeCheckTransactionResponse.CheckTransactionStatus == CheckTransactionStatus.Ok)
 						{
 							// Re-read the order before and after adding the bonus payment, because
 							// the editing call changes the order and a stale instance would be
@@ -262,7 +262,7 @@ namespace PluginInstance.PelveTo
 							obj.order = obj.operationService.GetOrderById(obj.order.Id);
 							obj.operationService.AddOrderExternalDataWithRetries("ConfirmedTransaction", true.ToString(), sendToRMS: false, obj.order, LoyaltyProvider.Credentials);
 						}
-						else if (checkTransactionResponse2 != null && checkTransactionResponse2.CheckTransactionStatus == CheckTransactionStatus.Error)
+						else if (codeCheckTransactionResponse != null && codeCheckTransactionResponse.CheckTransactionStatus == CheckTransactionStatus.Error)
 						{
 							obj.viewManager.ShowErrorPopup("Код подтверждения не верен или просрочен!", null);
 						}
@@ -280,7 +280,7 @@ namespace PluginInstance.PelveTo
 				ex.Handle(delegate(Exception innerException)
 				{
 					ApiResponseException customEx;
-					if ((object)(customEx = innerException as ApiResponseException) == null)
+					if ((customEx = innerException as ApiResponseException) == null)
 					{
 						throw innerException;
 					}
@@ -288,9 +288,9 @@ namespace PluginInstance.PelveTo
 					return true;
 				});
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				PluginContext.Log.Error(LoyaltyProvider.Sourse + "Got exception in OnNavigateToPaymentScreen", ex3);
+				PluginContext.Log.Error(LoyaltyProvider.Sourse + "Got exception in OnNavigateToPaymentScreen", ex);
 				// After logging, the exception is rethrown to the caller.
 				throw;
 			}
@@ -394,9 +394,9 @@ namespace PluginInstance.PelveTo
 				int? transactionId = ((!string.IsNullOrEmpty(transactionInfo)) ? JsonConvert.DeserializeObject<Transaction>(transactionInfo).TransactionId : null);
 				IOrder order = navigateToPaymentScreenContext.order;
 				int guestIdFromOrder = LoyaltyHelper.GetGuestIdFromOrder(order);
-				// Guest id 0 means the order has no guest. Such orders are sent only when the
-				// settings allow orders without a guest.
-				if (!PluginInstance.CurrentPluginSettings.Loyalty.SendNotAuthorizedOrder && guestIdFromOrder == 0)
+				// The default guest id means the order has no guest. Such orders are sent only when
+				// the settings allow orders without a guest.
+				if (!PluginInstance.CurrentPluginSettings.Loyalty.SendNotAuthorizedOrder && guestIdFromOrder == LoyaltyProvider.DefaultGuestId)
 				{
 					PluginContext.Log.Info(string.Format("{0}Order id:{1} number:{2} not contains info about guest(external data is null) and current plugin settings prohibit sending orders without a guest", LoyaltyProvider.Sourse, order.Id, order.Number));
 					return;
@@ -487,11 +487,11 @@ namespace PluginInstance.PelveTo
 		/// Remembers the source order for each order produced by the split. Dictionary.Add throws
 		/// on an id that is already present, and that exception goes to the handler below.
 		/// </summary>
-		public void OnOrderSplitted((IOrder order, Guid[] newOrderGioIds, IUser courier) obj)
+		public void OnOrderSplitted((IOrder order, Guid[] newOrderIds, IUser courier) obj)
 		{
 			try
 			{
-				obj.newOrderGioIds.ToList().ForEach(delegate(Guid i)
+				obj.newOrderIds.ToList().ForEach(delegate(Guid i)
 				{
 					SplittedOrdersBehavior.NewOrderIdsBySourceOrderId.Add(i, obj.order.Id);
 				});
@@ -517,13 +517,13 @@ namespace PluginInstance.PelveTo
 				{
 					return;
 				}
-				Transaction transactionData2 = JsonConvert.DeserializeObject<Transaction>(transactionData);
-				Transaction transaction = new Transaction(Convert.ToInt32(transactionData2.TransactionId), null);
-				Transaction transaction2 = ApiClient.Instance.PostRequestAsync<Transaction, Transaction>(transaction, "loyalty/transaction/rollback", "OnOrderStorned").Result;
+				Transaction storedTransaction = JsonConvert.DeserializeObject<Transaction>(transactionData);
+				Transaction transaction = new Transaction(Convert.ToInt32(storedTransaction.TransactionId), null);
+				Transaction rolledBackTransaction = ApiClient.Instance.PostRequestAsync<Transaction, Transaction>(transaction, "loyalty/transaction/rollback", "OnOrderStorned").Result;
 				ClosedOrdersCache.Remove(order);
-				if (!string.IsNullOrEmpty(transaction2.TransactionId.ToString()))
+				if (!string.IsNullOrEmpty(rolledBackTransaction.TransactionId.ToString()))
 				{
-					PluginContext.Operations.AddNotificationMessage(string.Format(Resource.SubscriptionsHandlerSuccessReturnTransactionMessage, transactionData2.TransactionId), "PluginInstance");
+					PluginContext.Operations.AddNotificationMessage(string.Format(Resource.SubscriptionsHandlerSuccessReturnTransactionMessage, storedTransaction.TransactionId), "PluginInstance");
 					LoyaltyProvider.TryUncheckinGuest();
 				}
 			}
