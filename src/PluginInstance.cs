@@ -80,17 +80,17 @@ public class PluginInstance : IPluginInstance, IDisposable
     private const string SetTablesButtonCaption = "Set Tables";
     private const string StartWsButtonCaption = "Start WS";
     /// <summary>
-    /// This initializer runs before the one for _rPCMethods further down, so the array holds null
+    /// This initializer runs before the one for _rpcMethods further down, so the array holds null
     /// unless the field order changes.
     /// </summary>
-    private static readonly object?[] services = { _rPCMethods };
+    private static readonly object?[] services = { _rpcMethods };
 
     public static DordevioBonusesPaymentProcessor BonusesPaymentProcessor => new DordevioBonusesPaymentProcessor();
 
     public static PelveTo.DordevioCertificatePaymentProcessor CertificatePaymentProcessor =>
         new PelveTo.DordevioCertificatePaymentProcessor();
 
-    public static bool IsMainCache => Operations.GetHostTerminalSettings().IsMainTerminal;
+    public static bool IsMainCashRegister => Operations.GetHostTerminalSettings().IsMainTerminal;
     public static ConfigService ConfigService { get; private set; }
 
     private static SetOrderCache SetOrderCache { get; set; }
@@ -116,7 +116,7 @@ public class PluginInstance : IPluginInstance, IDisposable
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore
             });
 
-    private static RPCMethods _rPCMethods = new RPCMethods();
+    private static RPCMethods _rpcMethods = new RPCMethods();
     private static IReserve _lastReserve;
     private static IOrder _lastOrder;
     public event EventHandler<bool> OnRequestRebootFromInstance;
@@ -398,16 +398,16 @@ public class PluginInstance : IPluginInstance, IDisposable
 
     private void FillDiscountsTypes()
     {
-        var paymentTypesInfo = $"=========== Available flexible sum discounts types =========== ";
+        var discountTypesInfo = $"=========== Available flexible sum discounts types =========== ";
 
-        foreach (var paymentType in Resto.Front.Api.PluginContext.Operations.GetDiscountTypes().Where(x =>
+        foreach (var discountType in Resto.Front.Api.PluginContext.Operations.GetDiscountTypes().Where(x =>
                      x.DiscountByFlexibleSum && x.IsActive && !x.Deleted))
         {
-            paymentTypesInfo +=
-                $"\n{(DordevioDiscountType != null ? DordevioDiscountType.Id == paymentType.Id ? "== USED == " : string.Empty : string.Empty)}{paymentType.Id} : {paymentType.Name}";
+            discountTypesInfo +=
+                $"\n{(DordevioDiscountType != null ? DordevioDiscountType.Id == discountType.Id ? "== USED == " : string.Empty : string.Empty)}{discountType.Id} : {discountType.Name}";
         }
 
-        PluginContext.Log.Info(paymentTypesInfo);
+        PluginContext.Log.Info(discountTypesInfo);
 
         // Without the configured discount type the loyalty flow cannot apply discounts, so the
         // plugin shuts itself down after logging the candidates.
@@ -737,7 +737,7 @@ public class PluginInstance : IPluginInstance, IDisposable
                     {
                         var logs = stream.ReadToEnd().Split('\n');
                         PluginContext.Log.Info($"Start Check Log file Waiter :: {newPathLogWaiter}");
-                        var matchedRows = logs.Where(rce => rce.Contains($"{reserve.Id}")).ToList();
+                        var matchedRows = logs.Where(row => row.Contains($"{reserve.Id}")).ToList();
                         reserveStartedFromWaiter = matchedRows.Any(s =>
                             s.Contains($"/api/v1/reserves/{reserve.Id}/activate") &&
                             _lastReserve.Status == ReserveStatus.Closed);

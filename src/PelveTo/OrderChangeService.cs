@@ -19,7 +19,7 @@ namespace PluginInstance.PelveTo
 		/// <summary>
 		/// Таймер для обновления заказа отдельным потоком.
 		/// </summary>
-		private readonly Timer _handeOrderTimer;
+		private readonly Timer _orderUpdateTimer;
 
 		/// <summary>
 		/// The timer is created only on the main register, so on other registers it stays null and
@@ -28,10 +28,10 @@ namespace PluginInstance.PelveTo
 		/// </summary>
 		public OrderChangeService()
 		{
-			if (PluginInstance.IsMainCache)
+			if (PluginInstance.IsMainCashRegister)
 			{
 				//timer работает отдельным потоком, по таймеру обновляет открытые заказы
-				_handeOrderTimer = new Timer(HandleOrderUpdateByTimer, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(PluginInstance.CurrentPluginSettings.Loyalty.OrderUpdateTime));
+				_orderUpdateTimer = new Timer(HandleOrderUpdateByTimer, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(PluginInstance.CurrentPluginSettings.Loyalty.OrderUpdateTime));
 				PluginContext.Log.Warn("Is the main cash register, the order update timer started.");
 			}
 			else PluginContext.Log.Warn("This is not the main cash register, the order update timer will not start.");
@@ -98,7 +98,7 @@ namespace PluginInstance.PelveTo
 
 		public void Dispose()
 		{
-			_handeOrderTimer?.Dispose();
+			_orderUpdateTimer?.Dispose();
 		}
 	}
 }

@@ -307,10 +307,10 @@ namespace PluginInstance.PelveTo
 			subscribers.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(OnNavigateToPaymentScreen));
 			subscribers.Add(PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(OnOrderSplitted));
 			subscribers.Add(PluginContext.Notifications.OrderStorned.Subscribe(OnOrderStorned));
-			// Closing is handled only in the main cache instance, and only for change events that
+			// Closing is handled only on the main cash register, and only for change events that
 			// are not removals and leave the order Closed. OrderChanged can fire many times for
 			// one closed order, so OrderClosed also skips orders already in ClosedOrdersCache.
-			subscribers.Add(PluginContext.Notifications.OrderChanged.Where((EntityChangedEventArgs<IOrder> _) => PluginInstance.IsMainCache).Where((EntityChangedEventArgs<IOrder> e) => e.EventType != EntityEventType.Removed && e.Entity.Status == OrderStatus.Closed).Subscribe(OrderClosed));
+			subscribers.Add(PluginContext.Notifications.OrderChanged.Where((EntityChangedEventArgs<IOrder> _) => PluginInstance.IsMainCashRegister).Where((EntityChangedEventArgs<IOrder> e) => e.EventType != EntityEventType.Removed && e.Entity.Status == OrderStatus.Closed).Subscribe(OrderClosed));
 			subscribers.Add(PluginContext.Notifications.BeforeDeleteOrder.Subscribe(OnBeforeDeleteOrder));
 			_subscribers = subscribers;
 			if (PluginInstance.CurrentPluginSettings.ShowPages.ShowOnFirstOpening.Active)
