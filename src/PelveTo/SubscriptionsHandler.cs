@@ -195,7 +195,7 @@ namespace PluginInstance.PelveTo
 				}
 				if (SplittedOrdersBehavior.IsSplittedOrder(obj.order))
 				{
-					SplittedOrdersBehavior.ChangeState(obj.order, SpittedOrderState.Bill);
+					SplittedOrdersBehavior.ChangeState(obj.order, SplittedOrderState.Bill);
 				}
 				LoyaltyHelper.AddOrChangeCertificatePaymentItem(obj);
 				// With transaction checking on, the bonus payment is added only after the service
@@ -388,7 +388,7 @@ namespace PluginInstance.PelveTo
 			{
 				LoyaltyHelper.AddOrChangeCertificatePaymentItem(navigateToPaymentScreenContext);
 				LoyaltyHelper.AddOrChangeBonusPaymentItem(navigateToPaymentScreenContext);
-				SplittedOrdersBehavior.AddSourceSpittedOrderIdExternalData(navigateToPaymentScreenContext.operationService, navigateToPaymentScreenContext.order);
+				SplittedOrdersBehavior.AddSourceSplittedOrderIdExternalData(navigateToPaymentScreenContext.operationService, navigateToPaymentScreenContext.order);
 				CertificateSellService.DeleteExternalDataFromSplittedOrder(navigateToPaymentScreenContext.operationService, navigateToPaymentScreenContext.order);
 				string transactionInfo = navigateToPaymentScreenContext.order.TryGetOrderExternalDataByKey("AddedTransactionId");
 				int? transactionId = ((!string.IsNullOrEmpty(transactionInfo)) ? JsonConvert.DeserializeObject<Transaction>(transactionInfo).TransactionId : null);

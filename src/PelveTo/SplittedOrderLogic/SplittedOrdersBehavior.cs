@@ -22,7 +22,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
 
         /// <summary>
         /// This holds the source order id and the id of the order split from it, until
-        /// AddSourceSpittedOrderIdExternalData uses the entry.
+        /// AddSourceSplittedOrderIdExternalData uses the entry.
         /// </summary>
         public static Dictionary<Guid, Guid> NewOrderIdsBySourceOrderId { get; } = new Dictionary<Guid, Guid>();
 
@@ -42,7 +42,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
         /// </summary>
         /// <param name="operationService">Операции</param>
         /// <param name="order">изначальный заказ</param>
-        public static void AddSourceSpittedOrderIdExternalData(IOperationService operationService, IOrder order)
+        public static void AddSourceSplittedOrderIdExternalData(IOperationService operationService, IOrder order)
         {
             var pointsOfSale = PluginContext.Operations.GetTerminalsGroupPointsOfSale(PluginContext.Operations.GetHostTerminalsGroup());
             // External data is linked to the sibling only when the host terminal group has more
@@ -113,7 +113,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
         /// <param name="splittedOrders"></param>
         public static void AddSplittedOrderInfoToDictionary(Guid masterOrderId, int masterOrderNumber, List<IOrder> splittedOrders)
         {
-                OrderIdBySplittedOrderInfo.AddOrUpdate(masterOrderId, new SplittedOrdersInfo(splittedOrders.ConvertAll(o => new SplittedOrder(SpittedOrderState.Bill, o.Id)), masterOrderNumber));
+                OrderIdBySplittedOrderInfo.AddOrUpdate(masterOrderId, new SplittedOrdersInfo(splittedOrders.ConvertAll(o => new SplittedOrder(SplittedOrderState.Bill, o.Id)), masterOrderNumber));
         }
         
         /// <summary>
@@ -121,7 +121,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
         /// </summary>
         /// <param name="order"></param>
         /// <param name="state"></param>
-        public static void ChangeState(IOrder order, SpittedOrderState state)
+        public static void ChangeState(IOrder order, SplittedOrderState state)
         {
             // This finds the group containing the order, then the order's own entry in that group.
             // Orders that are not tracked are left unchanged.
@@ -144,17 +144,17 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
         {
             // This looks for a sibling, other than this order, that is still in the Bill state. It
             // stops at the first match.
-            var oldSplitedOrder = OrderIdBySplittedOrderInfo.Items?.FirstOrDefault(i => i.Orders.Any(o => o.OrderId.Equals(order.Id)))?.Orders?
-                .FirstOrDefault(o => o.OrderState.Equals(SpittedOrderState.Bill) && !o.OrderId.Equals(order.Id));
+            var oldSplittedOrder = OrderIdBySplittedOrderInfo.Items?.FirstOrDefault(i => i.Orders.Any(o => o.OrderId.Equals(order.Id)))?.Orders?
+                .FirstOrDefault(o => o.OrderState.Equals(SplittedOrderState.Bill) && !o.OrderId.Equals(order.Id));
             var currentOrderInSplittedOrderInfo = OrderIdBySplittedOrderInfo.Items?.FirstOrDefault(i => i.Orders.Any(o => o.OrderId.Equals(order.Id)))?.Orders?.FirstOrDefault(o => o.OrderId.Equals(order.Id));
-            if (oldSplitedOrder != null && currentOrderInSplittedOrderInfo != null)
+            if (oldSplittedOrder != null && currentOrderInSplittedOrderInfo != null)
             {
-                var orderToDelete = PluginContext.Operations.GetOrderById(oldSplitedOrder.OrderId);
+                var orderToDelete = PluginContext.Operations.GetOrderById(oldSplittedOrder.OrderId);
                 // The sibling's bill is cancelled in the front API before the cache states change.
                 // If the call throws, the cache stays as it was.
                 PluginContext.Operations.CancelBill(orderToDelete, LoyaltyProvider.Credentials);
-                oldSplitedOrder.OrderState = SpittedOrderState.BillCanceled;
-                currentOrderInSplittedOrderInfo.OrderState = SpittedOrderState.BillCanceled;
+                oldSplittedOrder.OrderState = SplittedOrderState.BillCanceled;
+                currentOrderInSplittedOrderInfo.OrderState = SplittedOrderState.BillCanceled;
                 UpdateOrderStateInCache(order);
                 return true;
             }
@@ -173,7 +173,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
             // true.
             return OrderIdBySplittedOrderInfo.Items?.FirstOrDefault(i =>
                 i.Orders.Any(o => o.OrderId.Equals(order.Id)))?.Orders?.All(o =>
-                o.OrderState.Equals(SpittedOrderState.Deleted)) == true;
+                o.OrderState.Equals(SplittedOrderState.Deleted)) == true;
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
         {
             return OrderIdBySplittedOrderInfo.Items?.FirstOrDefault(i =>
                 i.Orders.Any(o => o.OrderId.Equals(order.Id)))?.Orders?.All(o =>
-                o.OrderState.Equals(SpittedOrderState.Closed)) == true;
+                o.OrderState.Equals(SplittedOrderState.Closed)) == true;
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
         {
             return OrderIdBySplittedOrderInfo.Items?.FirstOrDefault(i =>
                 i.Orders.Any(o => o.OrderId.Equals(order.Id)))?.Orders.Any(o =>
-                o.OrderState.Equals(SpittedOrderState.Closed)) == true;
+                o.OrderState.Equals(SplittedOrderState.Closed)) == true;
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic
                 if (!IsSplittedOrder(obj.order))
                     return;
 
-                ChangeState(order, SpittedOrderState.Deleted);
+                ChangeState(order, SplittedOrderState.Deleted);
             }
             catch (Exception exception)
             {

@@ -8,7 +8,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic.Models
     /// </summary>
     public class SplittedOrder
     {
-        public SplittedOrder(SpittedOrderState orderState, Guid orderId)
+        public SplittedOrder(SplittedOrderState orderState, Guid orderId)
         {
             OrderId = orderId;
             OrderState = orderState;
@@ -16,7 +16,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic.Models
 
         public Guid OrderId { get; set; }
 
-        public SpittedOrderState OrderState { get; set; }
+        public SplittedOrderState OrderState { get; set; }
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ namespace PluginInstance.PelveTo.SplittedOrderLogic.Models
     /// <summary>
     /// State of one part of a split order.
     /// </summary>
-    public enum SpittedOrderState
+    public enum SplittedOrderState
     {
         Bill,
         BillCanceled,
