@@ -99,7 +99,7 @@ namespace PluginInstance
                 // ShowBalanceWindow afterwards.
                 LoyaltyProvider.ShowBalance(viewManager, guest, order, totalForWriteoff);
 
-                var bonusePaymentType = LoyaltyHelper.GetDordevioPaymentType(PelveTo.Models.PaymentProcessorTypes.Bonuses);
+                var bonusPaymentType = LoyaltyHelper.GetDordevioPaymentType(PelveTo.Models.PaymentProcessorTypes.Bonuses);
 
                 var bonusesToWriteOff = Convert.ToDecimal(LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff);
 
@@ -116,13 +116,13 @@ namespace PluginInstance
 
                 // The same value is used as the sum and both limits of the bonus payment item.
                 operationService.ChangePaymentItemSum(bonusesToWriteOff, bonusesToWriteOff, bonusesToWriteOff,
-                    order.Payments.FirstOrDefault(p => p.Type.Id == bonusePaymentType.Id), order, LoyaltyProvider.Credentials);
+                    order.Payments.FirstOrDefault(p => p.Type.Id == bonusPaymentType.Id), order, LoyaltyProvider.Credentials);
 
                 order = PluginContext.Operations.GetOrderById(order.Id);
                 operationService.AddOrderExternalDataWithRetries("AddedBonuses",
                     bonusesToWriteOff.ToString(), sendToRMS: false, credentials: LoyaltyProvider.Credentials, order: order);
 
-                PluginContext.Log.Info($"{LoyaltyProvider.Sourse}Payment item for the amount {bonusesToWriteOff} was added to order {order.Number}");
+                PluginContext.Log.Info($"{LoyaltyProvider.Source}Payment item for the amount {bonusesToWriteOff} was added to order {order.Number}");
 
                 // When the window was closed, the sum is still applied to the order but no
                 // transaction is sent to the service.
@@ -160,14 +160,14 @@ namespace PluginInstance
             }
             catch (Resto.Front.Api.Exceptions.EntityModifiedException ex)
             {
-                PluginContext.Log.Error($"{LoyaltyProvider.Sourse}[{nameof(OnPaymentAdded)}] - Get entity modifier exception:\n{ex}");
+                PluginContext.Log.Error($"{LoyaltyProvider.Source}[{nameof(OnPaymentAdded)}] - Get entity modifier exception:\n{ex}");
                 // Entity-modified errors are rethrown as they are so the front can treat them as
                 // concurrent edits; everything else becomes a payment failure.
                 throw;
             }
             catch (Exception ex)
             {
-                PluginContext.Log.Error($"{LoyaltyProvider.Sourse}[{nameof(OnPaymentAdded)}] - error:\n{ex}");
+                PluginContext.Log.Error($"{LoyaltyProvider.Source}[{nameof(OnPaymentAdded)}] - error:\n{ex}");
                 // Wraps the error so the cashier sees a payment failure message that includes the
                 // original error text.
                 throw new PaymentActionFailedException(

@@ -81,11 +81,11 @@ namespace PluginInstance
                                                $"************************************** \n {e.Data}\n " +
                                                $"************************************** \n ");
                         // Reading .Result blocks the message handler until the RPC reply is ready.
-                        var reponse = JsonRpcProcessor.Process(e.Data, id).Result;
-                        var data = Encoding.UTF8.GetBytes(reponse);
+                        var response = JsonRpcProcessor.Process(e.Data, id).Result;
+                        var data = Encoding.UTF8.GetBytes(response);
                         PluginContext.Log.Info($"\n ************************************** \n " +
                                                $"IIKO=> dordevio : \n " +
-                                               $"************************************** \n {reponse}\n " +
+                                               $"************************************** \n {response}\n " +
                                                $"************************************** \n ");
 
                         // If the socket closed while the request was being processed, the reply is

@@ -242,7 +242,7 @@ namespace PluginInstance.PelveTo
                 null,
                 LoyaltyProvider.Credentials,
                 OrderItemCourse.EMPTYVALUE,
-                (decimal)certificate.Nominal);
+                certificate.Nominal);
             PluginContext.Log.Info($"Successfully added certificate sell product {orderProductItem.Product.Name}, sum {certificate.Nominal}, result sum {orderProductItem.ResultSum}");
             
             // Each change creates a new order revision, so the order is re-read before the next

@@ -27,7 +27,7 @@ namespace PluginInstance.PelveTo
 
             if (pageSettings != null)
             {
-                OnCustomButtonClickAsync(order, pageSettings);
+                OnCustomButtonClick(order, pageSettings);
             }
             else
             {
@@ -48,7 +48,7 @@ namespace PluginInstance.PelveTo
             actionsList.AddRange(PluginInstance.CurrentPluginSettings.ShowPages.PagesList.Select(page => page.ButtonTitle));
         }
 
-        private void OnCustomButtonClickAsync(IOrder order, PageSettings pageSettings)
+        private void OnCustomButtonClick(IOrder order, PageSettings pageSettings)
         {
             try
             {
@@ -58,7 +58,7 @@ namespace PluginInstance.PelveTo
             catch (Exception e)
             {
                 PluginContext.Operations.AddErrorMessage(Properties.Resource.CustomButtonWithViewHandlerUnexpectedFormLoadError, "PluginInstance");
-                PluginContext.Log.Error("Got error in OnCustomButtonClickAsync", e);
+                PluginContext.Log.Error("Got error in OnCustomButtonClick", e);
             }
         }
 

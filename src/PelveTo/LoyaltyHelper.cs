@@ -34,7 +34,7 @@ namespace PluginInstance.PelveTo
 {
     public static class LoyaltyHelper
     {
-        private static readonly string Sourse = "[PelveTo.LoyaltyHelper]:";
+        private static readonly string Source = "[PelveTo.LoyaltyHelper]:";
 
         public static IClient GetOrCreateOrChangeInfoClientByPhone(GuestRegistrationResponse guestInfo, IOperationService operations)
         {
@@ -63,7 +63,7 @@ namespace PluginInstance.PelveTo
                         };
                         // Only the first loyalty card is attached to the new client.
                         var cardInfo = guestInfo.Cards.Count > 0 ? guestInfo.Cards?.First() : null;
-                        PluginContext.Log.Info($"{Sourse}Starting to create client in front, using data from iiko transport with id {responseTransport.Id}...");
+                        PluginContext.Log.Info($"{Source}Starting to create client in front, using data from iiko transport with id {responseTransport.Id}...");
                         return operations.CreateClient(
                                  Guid.Parse(responseTransport.Id),
                                  guestInfo.Name,
@@ -75,7 +75,7 @@ namespace PluginInstance.PelveTo
                     }
                     else
                     {
-                        PluginContext.Log.Info($"{Sourse}Starting to create client in front, using data from Dordevio server...");
+                        PluginContext.Log.Info($"{Source}Starting to create client in front, using data from Dordevio server...");
 
                         List<PhoneDto> phones = new List<PhoneDto>
                         {
@@ -98,7 +98,7 @@ namespace PluginInstance.PelveTo
                 }
                 else
                 {
-                    PluginContext.Log.Info($"{Sourse}Starting to create client in front, using data from Dordevio server...");
+                    PluginContext.Log.Info($"{Source}Starting to create client in front, using data from Dordevio server...");
 
                     List<PhoneDto> phones = new List<PhoneDto>
                     {

@@ -51,13 +51,13 @@ namespace PluginInstance.PelveTo
 				}
 				if (!string.IsNullOrEmpty(obj.order.TryGetOrderExternalDataByKey("AddedTransactionId")))
 				{
-					PluginContext.Log.Info($"{LoyaltyProvider.Sourse}Return from before order bill handler, because transaction for this order was send early");
+					PluginContext.Log.Info($"{LoyaltyProvider.Source}Return from before order bill handler, because transaction for this order was send early");
 					return;
 				}
 				string guestRegistrationResponseString = obj.order.TryGetOrderExternalDataByKey("GuestInfo");
 				if (guestRegistrationResponseString == null)
 				{
-					PluginContext.Log.Info($"{LoyaltyProvider.Sourse}Return from before order bill handler, because guest external data equals null");
+					PluginContext.Log.Info($"{LoyaltyProvider.Source}Return from before order bill handler, because guest external data equals null");
 					return;
 				}
 				IOrder order = obj.order;
@@ -81,7 +81,7 @@ namespace PluginInstance.PelveTo
 						// to its current state.
 						order = PluginContext.Operations.GetOrderById(order.Id);
 						obj.operationService.AddPaymentItem(Convert.ToDecimal(LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff), null, dordevioPaymentType, order, LoyaltyProvider.Credentials);
-						PluginContext.Log.Info($"{LoyaltyProvider.Sourse}Payment item for the amount {LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff} was added to order {order.Number}");
+						PluginContext.Log.Info($"{LoyaltyProvider.Source}Payment item for the amount {LoyaltyProvider.ShowBalanceWindow.BonusesToWriteOff} was added to order {order.Number}");
 					}
 				}
 				string promocodeDataString = order.TryGetOrderExternalDataByKey("PromocodeData");
@@ -116,7 +116,7 @@ namespace PluginInstance.PelveTo
 			}
 			catch (Exception ex)
 			{
-				PluginContext.Log.Error(string.Format("{0}[{1}] - error:\n{2}", LoyaltyProvider.Sourse, "BeforeOrderBillWriteOffHandler", ex));
+				PluginContext.Log.Error(string.Format("{0}[{1}] - error:\n{2}", LoyaltyProvider.Source, "BeforeOrderBillWriteOffHandler", ex));
 			}
 		}
 
@@ -132,7 +132,7 @@ namespace PluginInstance.PelveTo
 				string transactionData = obj.orderInfo.TryGetOrderExternalDataByKey("AddedTransactionId");
 				if (string.IsNullOrEmpty(transactionData))
 				{
-					PluginContext.Log.Info(LoyaltyProvider.Sourse + "Return from before order bill cancelled handler, because he didn't send in dordevio");
+					PluginContext.Log.Info(LoyaltyProvider.Source + "Return from before order bill cancelled handler, because he didn't send in dordevio");
 					return;
 				}
 				// Strip the stored transaction, bonus sum and confirmation from the order being
@@ -177,7 +177,7 @@ namespace PluginInstance.PelveTo
 			}
 			catch (Exception ex)
 			{
-				PluginContext.Log.Error(string.Format("{0}[{1}] - error:\n{2}", LoyaltyProvider.Sourse, "OrderBillCancelled", ex));
+				PluginContext.Log.Error(string.Format("{0}[{1}] - error:\n{2}", LoyaltyProvider.Source, "OrderBillCancelled", ex));
 			}
 		}
 
@@ -223,7 +223,7 @@ namespace PluginInstance.PelveTo
 					string transactionData = obj.order.TryGetOrderExternalDataByKey("AddedTransactionId");
 					if (string.IsNullOrEmpty(transactionData))
 					{
-						PluginContext.Log.Warn(LoyaltyProvider.Sourse + "Transaction external data is empty!");
+						PluginContext.Log.Warn(LoyaltyProvider.Source + "Transaction external data is empty!");
 						return;
 					}
 					// Only reached when "AddedTransactionId" is not empty. A stored transaction
@@ -290,7 +290,7 @@ namespace PluginInstance.PelveTo
 			}
 			catch (Exception ex)
 			{
-				PluginContext.Log.Error(LoyaltyProvider.Sourse + "Got exception in OnNavigateToPaymentScreen", ex);
+				PluginContext.Log.Error(LoyaltyProvider.Source + "Got exception in OnNavigateToPaymentScreen", ex);
 				// After logging, the exception is rethrown to the caller.
 				throw;
 			}
@@ -345,7 +345,7 @@ namespace PluginInstance.PelveTo
 				string guestDataString = obj.order.TryGetOrderExternalDataByKey("GuestInfo");
 				if (guestDataString == null)
 				{
-					PluginContext.Log.Info(LoyaltyProvider.Sourse + "Order not contains info about guest, external data is null");
+					PluginContext.Log.Info(LoyaltyProvider.Source + "Order not contains info about guest, external data is null");
 					return;
 				}
 				GuestRegistrationResponse guestInfo = JsonConvert.DeserializeObject<GuestRegistrationResponse>(guestDataString);
@@ -398,7 +398,7 @@ namespace PluginInstance.PelveTo
 				// the settings allow orders without a guest.
 				if (!PluginInstance.CurrentPluginSettings.Loyalty.SendNotAuthorizedOrder && guestIdFromOrder == LoyaltyProvider.DefaultGuestId)
 				{
-					PluginContext.Log.Info(string.Format("{0}Order id:{1} number:{2} not contains info about guest(external data is null) and current plugin settings prohibit sending orders without a guest", LoyaltyProvider.Sourse, order.Id, order.Number));
+					PluginContext.Log.Info(string.Format("{0}Order id:{1} number:{2} not contains info about guest(external data is null) and current plugin settings prohibit sending orders without a guest", LoyaltyProvider.Source, order.Id, order.Number));
 					return;
 				}
 				string addedBonusesInfo = navigateToPaymentScreenContext.order.TryGetOrderExternalDataByKey("AddedBonuses");

@@ -23,7 +23,7 @@ namespace PluginInstance.PelveTo
         /// process.
         /// </summary>
         private static readonly TransportApiClient _instance = new TransportApiClient();
-        private const string Sourse = "[PelveTo.TransportApiClient]:";
+        private const string Source = "[PelveTo.TransportApiClient]:";
         private readonly HttpClient _httpClient;
         private string _token;
 
@@ -102,7 +102,7 @@ namespace PluginInstance.PelveTo
 
                 if (token != null)
                 {
-                    PluginContext.Log.Info($"{Sourse}Get token from iiko transport success");
+                    PluginContext.Log.Info($"{Source}Get token from iiko transport success");
                     // This only stores the token. Callers must copy it into the Authorization
                     // header themselves.
                     _token = token.Token;
@@ -110,7 +110,7 @@ namespace PluginInstance.PelveTo
             }
             catch (Exception e)
             {
-                PluginContext.Log.Error($"{Sourse}Got exception in GetToken", e);
+                PluginContext.Log.Error($"{Source}Got exception in GetToken", e);
                 throw;
             }
         }
@@ -135,7 +135,7 @@ namespace PluginInstance.PelveTo
                 if (httpResponseMessage.IsSuccessStatusCode)
                 {
                     PluginContext.Log.Info(
-                        $"{Sourse}Get info about guest {guestSearchData}:\n" +
+                        $"{Source}Get info about guest {guestSearchData}:\n" +
                         $"{JsonConvert.SerializeObject(customerInfo)}"
                     );
                     return customerInfo;
@@ -156,7 +156,7 @@ namespace PluginInstance.PelveTo
             {
                 // Exceptions are logged and not rethrown. The caller gets null, the same as for
                 // any other non-success status.
-                PluginContext.Log.Error($"{Sourse}Got exception in GetGuestInfo", e);
+                PluginContext.Log.Error($"{Source}Got exception in GetGuestInfo", e);
             }
 
             return null;

@@ -88,8 +88,7 @@ namespace PluginInstance.PelveTo.WaiterApi
             var winCp = Encoding.GetEncoding("Windows-1251");
             var consoleCp = Encoding.GetEncoding("IBM866");
             var bytes = winCp.GetBytes(str);
-            var output = consoleCp.GetString(bytes);
-            return output;
+            return consoleCp.GetString(bytes);
         }
     }
 }

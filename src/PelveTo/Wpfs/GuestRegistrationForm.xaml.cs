@@ -46,7 +46,7 @@ namespace PluginInstance.PelveTo.Wpfs
                 var guest = await Task.Run(() => ApiClient.Instance.PostRequestAsync<GuestRegistrationRequest, GuestRegistrationResponse>(
                     request, "loyalty/guest/register", nameof(GuestRegistrationForm), false, false, false).Result);
 
-                PluginContext.Log.Info($"{LoyaltyProvider.Sourse}Guest {guest?.Id} {guest?.Name} {guest?.Surname} was registered");
+                PluginContext.Log.Info($"{LoyaltyProvider.Source}Guest {guest?.Id} {guest?.Name} {guest?.Surname} was registered");
                 Close();
                 _viewManager.ShowOkPopup("Pelveto", $"Гость {guest?.Name} {guest?.Surname} зарегистрирован.");
             }

@@ -12,7 +12,7 @@ namespace PluginInstance.PelveTo.Dto.Transaction
         /// Whole bonuses only, unlike the decimal used in MakeOrUpdateTransactionRequest.
         /// </summary>
         [JsonProperty("withdraw_bonuses")]
-        public int WinthdrawBonuses { get; set; }
+        public int WithdrawBonuses { get; set; }
 
         /// <summary>
         /// Starts empty so an unset list serializes as [] instead of null.
