@@ -16,14 +16,14 @@ namespace PluginInstance
         public string ReadyJson { get; set; }
         public string Id { get; set; }
 
-        public RpcRequestConstructor(string _method, T __params)
+        public RpcRequestConstructor(string methodName, T parameters)
         {
             Id = System.Guid.NewGuid().ToString();
             var data = new JsonRpcStruct<T>()
             {
                 jsonrpc = "2.0",
-                method = _method,
-                _params = __params,
+                method = methodName,
+                _params = parameters,
                 id = Id
             };
             ReadyJson = JsonConvert.SerializeObject(data);
