@@ -167,7 +167,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J30_DordeVioButtonOffersTheActionsTheSettingsTurnOn()
+        public void DordeVioButtonOffersTheActionsTheSettingsTurnOn()
         {
             var order = NewOrder("coffee");
             Assert.Contains("chooser \"DordeVio\": 0) " + Register + "  1) " + BalanceCheck + "  2) " + Checkin
@@ -179,7 +179,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J31_BalanceCheckShowsTheGuestsBalance()
+        public void BalanceCheckShowsTheGuestsBalance()
         {
             var order = NewOrder("coffee");
             var balance = Loyalty.FindGuest("+79990000001", null).Balance;
@@ -187,7 +187,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J32_CheckinBindsTheGuestAndAppliesDiscountsAndTheGift()
+        public void CheckinBindsTheGuestAndAppliesDiscountsAndTheGift()
         {
             var guest = NewGuest();
             var order = NewOrder("burger*2 coffee");
@@ -205,7 +205,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J33_CheckoutRemovesTheGuestTheDataAndTheDiscount()
+        public void CheckoutRemovesTheGuestTheDataAndTheDiscount()
         {
             var guest = NewGuest();
             var order = NewOrder("coffee");
@@ -221,7 +221,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J37_CertificateSaleAddsTheDishAndSellsTheCertificateWithTheOrder()
+        public void CertificateSaleAddsTheDishAndSellsTheCertificateWithTheOrder()
         {
             var guest = NewGuest();
             var order = NewOrder("salad");
@@ -241,7 +241,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J39_BillSendsTheOrderAndKeepsTheTransaction()
+        public void BillSendsTheOrderAndKeepsTheTransaction()
         {
             var guest = NewGuest();
             var order = NewOrder("burger coffee");
@@ -257,7 +257,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J40_PaymentScreenAddsCertificateAndBonusPaymentsAndUpdatesTheTransaction()
+        public void PaymentScreenAddsCertificateAndBonusPaymentsAndUpdatesTheTransaction()
         {
             var order = NewOrder("burger*2 salad");
             // Billed before the guest comes, so the bill sends nothing and the payment screen opens the transaction.
@@ -278,7 +278,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J41_BonusPaymentIsRefusedOutsideThePaymentScreenAndWithoutCheckin()
+        public void BonusPaymentIsRefusedOutsideThePaymentScreenAndWithoutCheckin()
         {
             var order = NewOrder("salad");
             Assert.Contains("payment refused by Dordevio payment: PaymentActionFailedException: Вы можете списывать бонусами в плагине лояльности только со страницы оплаты",
@@ -291,7 +291,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J42_CertificatePaymentCannotBeAddedByTheCashier()
+        public void CertificatePaymentCannotBeAddedByTheCashier()
         {
             var order = NewOrder("salad");
             Do("order payscreen " + order);
@@ -301,7 +301,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J43_ClosedOrderConfirmsTheTransactionAndAccruesBonuses()
+        public void ClosedOrderConfirmsTheTransactionAndAccruesBonuses()
         {
             var guest = NewGuest();
             var order = NewOrder("burger");
@@ -316,7 +316,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J43_OrderClosedWithoutATransactionGetsOneCreatedAndConfirmed()
+        public void OrderClosedWithoutATransactionGetsOneCreatedAndConfirmed()
         {
             var guest = NewGuest();
             var order = NewOrder("burger");
@@ -333,7 +333,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J43_ChangesOfTheClosedOrderWhileItIsConfirmedConfirmItOnce()
+        public void ChangesOfTheClosedOrderWhileItIsConfirmedConfirmItOnce()
         {
             var order = NewOrder("burger");
             SetData(order, "GuestInfo", NewGuest().Json);
@@ -351,7 +351,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J44_StornoRollsBackTheTransactionAndChecksOutTheEditedOrder()
+        public void StornoRollsBackTheTransactionAndChecksOutTheEditedOrder()
         {
             var guest = NewGuest();
             var order = NewOrder("burger");
@@ -373,7 +373,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J45_DeletingAnOrderRollsBackItsTransaction()
+        public void DeletingAnOrderRollsBackItsTransaction()
         {
             var order = NewOrder("coffee");
             SetData(order, "GuestInfo", NewGuest().Json);
@@ -386,7 +386,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J46_CardSlideChecksTheGuestIn()
+        public void CardSlideChecksTheGuestIn()
         {
             var guest = NewGuest();
             var order = NewOrder("coffee");
@@ -398,7 +398,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J47_CashChequeGetsTheLoyaltyTextAndQr()
+        public void CashChequeGetsTheLoyaltyTextAndQr()
         {
             var guest = NewGuest();
             var order = NewOrder("coffee");
@@ -414,7 +414,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J48_UpdateTimerAppliesDiscountsAndGiftsToOpenOrders()
+        public void UpdateTimerAppliesDiscountsAndGiftsToOpenOrders()
         {
             var order = NewOrder("burger*2 coffee");
             SetData(order, "GuestInfo", NewGuest().Json);

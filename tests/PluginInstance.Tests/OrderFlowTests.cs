@@ -23,7 +23,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J20_ReserveChangesSendUpdateReserve()
+        public void ReserveChangesSendUpdateReserve()
         {
             var reserve = NewReserve("reserve new Pavel 2 in=90");
             Assert.Equal("other", (string)SentReserve(reserve)["status"]);
@@ -37,7 +37,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J21_OrderChangesSendSetOrderAndRepliesLeaveTheQueue()
+        public void OrderChangesSendSetOrderAndRepliesLeaveTheQueue()
         {
             var order = NewOrder("order new 3 burger");
             var sent = SentOrder(order);
@@ -59,7 +59,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J21_PrepayUpdatesAndDeletionCancelsTheReserveOfAnOrder()
+        public void PrepayUpdatesAndDeletionCancelsTheReserveOfAnOrder()
         {
             var reserve = NewReserve("reserve new Pavel 1 in=30");
             _fixture.Run("reserve start " + reserve);
@@ -79,7 +79,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J22_SplitOrderIsSentAsOneGroupUnderTheSourceOrder()
+        public void SplitOrderIsSentAsOneGroupUnderTheSourceOrder()
         {
             var source = NewOrder("order new 4 coffee burger");
             var number = _fixture.Front.FindOrder(source).Number;
@@ -98,7 +98,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J23_SessionChangesClearCachesHoldReserveUpdatesAndSendStaff()
+        public void SessionChangesClearCachesHoldReserveUpdatesAndSendStaff()
         {
             var order = NewOrder("order new 2 salad").ToString();
             var cache = Path.Combine(_fixture.Front.DataDirectory, "OrdersChangeCache.json");
@@ -138,7 +138,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J49_DictionariesAreUploadedAtStart()
+        public void DictionariesAreUploadedAtStart()
         {
             var uploads = _fixture.Services.Loyalty.Uploads;
             var products = uploads["nomenclature/update"].LastBody;
@@ -149,7 +149,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J50_StopListChangeUploadsRemainingAmounts()
+        public void StopListChangeUploadsRemainingAmounts()
         {
             OrderRuleTests.EnsureStopListWatcher(_fixture);
             try
@@ -166,7 +166,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J52_SoldCertificateDataFollowsTheSplitParts()
+        public void SoldCertificateDataFollowsTheSplitParts()
         {
             var source = NewOrder("order new 12 coffee \"Gift certificate\"");
             var item = _fixture.Front.FindOrder(source).Items.OfType<IOrderProductItem>().Single(i => i.Product.Name == "Gift certificate").Id;

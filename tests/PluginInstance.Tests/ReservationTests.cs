@@ -33,7 +33,7 @@ namespace PluginInstance.Tests
         private ReservationService Service => _fixture.Services.Reservation;
 
         [Fact]
-        public void J02_SendStaffPingsThenSendsWaiters()
+        public void SendStaffPingsThenSendsWaiters()
         {
             var pings = Service.Pings;
             var staffSends = Front.LogLines.Count(l => l.Contains("IIKO => dordevio GetStaff"));
@@ -47,7 +47,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J03_RestartWsOpensNewLinkAndStartWsKeepsIt()
+        public void RestartWsOpensNewLinkAndStartWsKeepsIt()
         {
             var before = Connections();
 
@@ -60,7 +60,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J04_PluginSettingsStoresValuesAndRestarts()
+        public void PluginSettingsStoresValuesAndRestarts()
         {
             var file = Path.Combine(Front.ConfigsDirectory, "LoyaltyPlugin.json");
             var original = JObject.Parse(File.ReadAllText(file));
@@ -88,7 +88,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J05_StartReserveMenuActivatesChosenReserve()
+        public void StartReserveMenuActivatesChosenReserve()
         {
             var banquet = FrontReserve("banquet new Ivan 12 in=700 burger");
             // The menu lists the New reserves by their order number, so every New reserve must have an order.
@@ -105,7 +105,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J06_SetTablesSendsAllTables()
+        public void SetTablesSendsAllTables()
         {
             var expected = Front.GetRestaurantSections()
                 .SelectMany(s => s.Tables.Select(t => t.Id + "/" + t.Number + "/" + s.Id)).OrderBy(t => t).ToList();
@@ -117,7 +117,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J10_GetHalls()
+        public void GetHalls()
         {
             var halls = (JArray)Call(_fixture, "GetHalls", new JObject())["result"];
 
@@ -126,7 +126,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J11_GetTables()
+        public void GetTables()
         {
             var tables = (JArray)Call(_fixture, "GetTables", new JObject())["result"];
 
@@ -137,7 +137,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J12_GetTableStatusTellsBusyReservedAndFree()
+        public void GetTableStatusTellsBusyReservedAndFree()
         {
             var busy = OpenOrderTables();
             var table = Front.GetTables().Where(t => t.Number != 13).OrderBy(t => busy.Contains(t.Id)).First();
@@ -160,7 +160,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J13_GetPaymentTypes()
+        public void GetPaymentTypes()
         {
             var types = (JArray)Call(_fixture, "GetPaymentTypes", new JObject())["result"];
 
@@ -168,11 +168,11 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J14_GetReserve()
+        public void GetReserve()
         {
             var guest = NewGuest();
             var parameters = ReserveParams(null, DateTime.Now.AddHours(5), 60, "other", TableId(Front, 1), guest);
-            parameters["comment"] = "J14";
+            parameters["comment"] = "Window table";
             var id = (Guid)Call(_fixture, "UpdateReserve", parameters)["result"]["guid"];
             _fixture.Idle();
 
@@ -180,7 +180,7 @@ namespace PluginInstance.Tests
 
             Assert.Equal(id.ToString(), (string)reserve["guid"]);
             Assert.Equal("other", (string)reserve["status"]);
-            Assert.Equal("J14", (string)reserve["comment"]);
+            Assert.Equal("Window table", (string)reserve["comment"]);
             Assert.Equal("2", (string)reserve["guestCount"]);
             Assert.Equal("1", (string)reserve["isRemind"]);
             Assert.Equal(new[] { TableId(Front, 1).ToString() }, reserve["tablesGUIDs"].Values<string>());
@@ -189,7 +189,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J15_GetCurrentTime()
+        public void GetCurrentTime()
         {
             var text = (string)Call(_fixture, "GetCurrentTime", new JObject())["result"]["CurrentTime"];
 
@@ -200,7 +200,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J16_GetAllReservesAfterSendsLaterReserves()
+        public void GetAllReservesAfterSendsLaterReserves()
         {
             var earlier = FrontReserve("reserve new Pavel 13 in=499000");
             var started = FrontReserve("reserve new Pavel 13 in=500000");
@@ -226,13 +226,13 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J17_UpdateReserveCreatesAndUpdatesBanquet()
+        public void UpdateReserveCreatesAndUpdatesBanquet()
         {
             var guest = NewGuest();
             var parameters = ReserveParams(null, DateTime.Now.AddHours(2), 90, "other", TableId(Front, 12), guest);
             parameters["isBanquet"] = true;
             parameters["isRemind"] = true;
-            parameters["comment"] = "J17";
+            parameters["comment"] = "Birthday";
             parameters["guestCount"] = 3;
             parameters["dishes"] = new JArray(
                 Dish(Coffee, 2, "Add", null, new JObject { ["guid"] = Syrup, ["count"] = 1 }),
@@ -259,7 +259,7 @@ namespace PluginInstance.Tests
 
             var burgerItem = (Guid)created["dishes"][1]["itemId"];
             var update = ReserveParams(id, DateTime.Now.AddHours(3), 120, "other", TableId(Front, 13), guest);
-            update["comment"] = "J17 changed";
+            update["comment"] = "Birthday, moved";
             update["guestCount"] = 4;
             update["dishes"] = new JArray(Dish(Burger, 3, "Update", burgerItem));
             update["deposits"] = new JArray(new JObject { ["guid"] = prepay.Id, ["paymentTypeId"] = Cash, ["sum"] = 700, ["action"] = "Update" });
@@ -267,7 +267,7 @@ namespace PluginInstance.Tests
             _fixture.Idle();
 
             reserve = Front.FindReserve(id);
-            Assert.Equal("J17 changed", reserve.Comment);
+            Assert.Equal("Birthday, moved", reserve.Comment);
             Assert.Equal(4, reserve.GuestsCount);
             Assert.Equal(TimeSpan.FromMinutes(120), reserve.Duration);
             Assert.Equal(13, reserve.Tables.Single().Number);
@@ -277,7 +277,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J18_GuestComeReserveStartsReserveAndSendsOrder()
+        public void GuestComeReserveStartsReserveAndSendsOrder()
         {
             var reserve = FrontReserve("reserve new Pavel 13 in=30");
 
@@ -295,7 +295,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J19_GuestComeBanquetStartsBanquet()
+        public void GuestComeBanquetStartsBanquet()
         {
             var banquet = FrontReserve("banquet new Ivan 12 in=30 salad");
 

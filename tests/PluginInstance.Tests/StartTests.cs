@@ -14,7 +14,7 @@ namespace PluginInstance.Tests
         }
 
         [Fact]
-        public void J01_StartLoadsSettingsConnectsAndReportsStarted()
+        public void StartLoadsSettingsConnectsAndReportsStarted()
         {
             Assert.True(_fixture.HasMessage("Плагин был успешно запущен"));
             Assert.True(_fixture.Services.Reservation.IsConnected);
